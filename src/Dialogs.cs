@@ -929,3 +929,6 @@ internal static class Dialogs
         Margin = new Thickness(0, 4, 0, -6)   // sit just above the box it labels
     };
 }
+
+/// <summary>What the picture save dialog chose: a PDF, or a picture format at a size and quality.</summary>
+public sealed record ImageSaveChoice(bool Pdf, Pdf.ImageFormat Format, double Scale, int Quality);

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using ImageTool;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;

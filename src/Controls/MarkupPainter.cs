@@ -456,12 +456,12 @@ public static class MarkupPainter
         return null;
     }
 
-    /// <summary>Applies the markup's Solid or Hatched fill; Open draws nothing except
+    /// <summary>Applies the markup's Solid or Hatched fill; None draws nothing except
     /// the tinted fill of an Area.</summary>
     public static void DrawFill(DrawingContext context, Markup m, Geometry shape)
     {
         var style = m.Fill;
-        if (style == FillStyle.Open)
+        if (style == FillStyle.None)
         {
             // Area's tinted translucent fill is its "open shape" mode, drawn by default.
             if (m.Kind == MarkupKind.Area)

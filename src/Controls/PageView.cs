@@ -280,7 +280,7 @@ public sealed partial class PageView : Control
             var p = ToDisplay(snap.Where);
             switch (snap.Kind)
             {
-                case SnapKind.Endpoint:
+                case SnapKind.End:
                     context.DrawRectangle(null, SnapPen, new Rect(p.X - 5, p.Y - 5, 10, 10));
                     break;
                 case SnapKind.Intersection:

@@ -216,7 +216,7 @@ public static class ImageImport
     static PdfDictionary ImageObject(PdfDocument doc, int width, int height, string colorSpace, byte[] samples)
     {
         using var compressed = new MemoryStream();
-        using (var zlib = new ZLibStream(compressed, CompressionLevel.Fastest, true))
+        using (var zlib = new ZLibStream(compressed, System.IO.Compression.CompressionLevel.Fastest, true))
             zlib.Write(samples);
         var obj = new PdfDictionary(doc);
         doc.Internals.AddObject(obj);

@@ -83,7 +83,7 @@ public sealed record Markup(int Id, MarkupKind Kind, Point A, Point B, Color Col
         LineType.DashDotDot => [8, 2.5, 0, 2.5, 0, 2.5],
         LineType.Centre => [16, 3, 4, 3],
         LineType.Phantom => [16, 3, 4, 3, 4, 3],
-        _ => null,
+        _ => (double[]?)null,
     } is { } pattern
         ? pattern.Select(u => u * Math.Max(1, width)).ToArray()
         : null;

@@ -765,7 +765,7 @@ public static class MarkupPdf
         using var packed = new MemoryStream();
         // The stream is left open so packed can be read after the zlib footer is flushed on
         // dispose.
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, true)) zlib.Write(data);
+        using (var zlib = new ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true)) zlib.Write(data);
 
         var file = new PdfDictionary(doc);
         doc.Internals.AddObject(file);
@@ -909,7 +909,7 @@ public static class MarkupPdf
     {
         using var packed = new MemoryStream();
         // Left open for the same reason as the font stream.
-        using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, true)) zlib.Write(samples);
+        using (var zlib = new ZLibStream(packed, System.IO.Compression.CompressionLevel.Optimal, true)) zlib.Write(samples);
         var image = new PdfDictionary(doc);
         doc.Internals.AddObject(image);
         image.Elements.SetName("/Type", "/XObject");

@@ -40,9 +40,9 @@ public sealed class PdfSession : IDisposable
                 _pin.Free();
                 throw err switch
                 {
-                    Pdfium.FPDF_ERR_PASSWORD => new PdfOpenException("This PDF is password protected.", wrongPassword: true),
-                    Pdfium.FPDF_ERR_SECURITY => new PdfOpenException("This PDF uses an unsupported security handler.", wrongPassword: false),
-                    Pdfium.FPDF_ERR_FORMAT => new PdfOpenException("This file isn't a valid PDF, or it's damaged.", wrongPassword: false),
+                    Pdfium.FPDF_ERR_PASSWORD => new PdfOpenException("This PDF is password protected.", needsPassword: true),
+                    Pdfium.FPDF_ERR_SECURITY => new PdfOpenException("This PDF uses an unsupported security handler.", needsPassword: false),
+                    Pdfium.FPDF_ERR_FORMAT => new PdfOpenException("This file isn't a valid PDF, or it's damaged.", needsPassword: false),
                     _ => new PdfOpenException($"PDFium couldn't open this file (error {err})."),
                 };
             }
@@ -661,14 +661,14 @@ public sealed class PdfSession : IDisposable
     {
         // Only paths and form XObjects carry snap geometry. Nesting deeper than 8 levels is
         // ignored.
-        if (Pdfium.FPDFPageObj_GetType(obj) is not (Pdfium.PDFPAGE_PATH or Pdfium.PDFPAGE_FORM) || depth > 8) return;
+        if (Pdfium.FPDFPageObj_GetType(obj) is not (Pdfium.FPDF_PAGEOBJ_PATH or Pdfium.FPDF_PAGEOBJ_FORM) || depth > 8) return;
 
         var m = Pdfium.FPDFPageObj_GetMatrix(obj, out var fm) != 0
             ? new Matrix(fm.A, fm.B, fm.C, fm.D, fm.E, fm.F) : identity_;
         // Form XObjects nest in their own space rather than page space - recurse with the accumulated matrix so their
         // segments return in the same (page-view) coordinates as ordinary paths instead of being rejected by bounds.
         m = m * parent;
-        if (Pdfium.FPDFPageObj_GetType(obj) == Pdfium.PDFPAGE_FORM)
+        if (Pdfium.FPDFPageObj_GetType(obj) == Pdfium.FPDF_PAGEOBJ_FORM)
         {
             int fc = Pdfium.FPDFFormObj_CountObjects(obj);
             for (int i = 0; i < fc && points.Count < MaxSnapPoints; i++)
@@ -694,16 +694,16 @@ public sealed class PdfSession : IDisposable
             var p = mat.Transform(new Point(x, y));
             switch (Pdfium.FPDFPathSegment_GetType(seg))
             {
-                case Pdfium.SEGMENTTYPE_MOVETO:
+                case Pdfium.FPDF_SEGMENT_MOVETO:
                     cur = start = p;
                     ckd = 0;
                     Keep(p, SnapKind.End);
                     continue;
-                case Pdfium.SEGMENTTYPE_LINETO:
+                case Pdfium.FPDF_SEGMENT_LINETO:
                     Segment(cur, p);
                     cur = p;
                     break;
-                case Pdfium.SEGMENTTYPE_BEZIERTO:
+                case Pdfium.FPDF_SEGMENT_BEZIERTO:
                     switch ((ckd += 1) % 3) // PDFium's segment order: control 1, control 2, end point
                     {
                         case 1: cp1 = p; continue;
@@ -768,9 +768,4 @@ public sealed class PdfSession : IDisposable
             Monitor.PulseAll(_jobs);
         }
     }
-}
-
-public sealed class PdfOpenException(string message, bool wrongPassword = false) : Exception(message)
-{
-    public bool WrongPassword { get; } = wrongPassword;
 }

@@ -428,6 +428,18 @@ internal static class Pdfium
         public float Bottom;
     }
 
+    /// <summary>
+    /// The writer FPDF_SaveAsCopy hands each block to: version 1, then the callback.
+    /// </summary>
+    public unsafe struct FPDF_FILEWRITE
+    {
+        public int Version;
+        public delegate* unmanaged<nint, nint, CULong, int> WriteBlock;
+    }
+
+    [DllImport(Lib)]
+    public static extern unsafe int FPDF_SaveAsCopy(nint document, FPDF_FILEWRITE* writer, uint flags);
+
     public struct FS_SIZEF
     {
         public float Width;

@@ -78,4 +78,23 @@ public static unsafe partial class PdfiumWriter
             pin.Free();
         }
     }
+
+    /// <summary>
+    /// The document saved whole (not incrementally) into a new array. Call it under Pdfium.Sync.
+    /// </summary>
+    internal static byte[] SaveCopy(nint document)
+    {
+        _output = new MemoryStream();
+        try
+        {
+            var writer = new Pdfium.FPDF_FILEWRITE { Version = 1, WriteBlock = &WriteBlock };
+            if (Pdfium.FPDF_SaveAsCopy(document, &writer, Pdfium.FPDF_NO_INCREMENTAL) == 0)
+                throw new IOException("PDFium couldn't save the document.");
+            return _output.ToArray();
+        }
+        finally
+        {
+            _output = null;
+        }
+    }
 }

@@ -101,7 +101,7 @@ static class CombineDialog
                     byte[] bytes = await File.ReadAllBytesAsync(path);
                     // The bytes are read once and captured, so later changes to the file on disk
                     // don't alter what gets combined.
-                    int pages = await Task.Run(() => PdfEditor.CountPages(bytes));
+                    int pages = await Task.Run(() => PdfEditor.CountPages(bytes, null));
                     items.Add(new CombineSource(Path.GetFileName(path), Path.GetDirectoryName(path) ?? "",
                         pages, () => bytes));
                 }

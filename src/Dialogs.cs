@@ -162,7 +162,7 @@ internal static class Dialogs
     /// Asks what real-world length a calibration line is, in millimetres, and
     /// whether to spread that scale to the other pages of the same size.
     /// </summary>
-    public static async Task<(double Decimetres, bool AllSamePageSize)?> AskLengthAsync(
+    public static async Task<(double Millimetres, bool AllPages)?> AskLengthAsync(
         Window owner, int samePages)
     {
         var number = new TextBox { PlaceholderText = "e.g. 5400", Width = 180 };
@@ -837,8 +837,8 @@ internal static class Dialogs
         if (result is null) return null;
         // First() assumes exactly one radio is checked. That holds only while current is one of
         // the enum's values.
-        var level = radios.First(r => r.Key.IsChecked == true).Value;
-        return (level, result);
+        var chosen = radios.First(r => r.Key.IsChecked == true).Value;
+        return (chosen, result);
     }
 
     /// <summary>

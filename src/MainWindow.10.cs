@@ -40,7 +40,7 @@ public partial class MainWindow
 
             case MarkupKind.Field:
                 if (m.Field is { } fld)
-                    return fld.Type is FieldType.CheckBox or FieldType.Radio
+                    return fld.Type is FieldType.Checkbox or FieldType.Radio
                         ? fld.Name + (fld.Type == FieldType.Radio ? " · " + fld.Export : "") +
                           ": " + (m.Text == "Yes" ? "ticked" : "not ticked")
                         : fld.Name + ": " + (m.Text.Length > 0 ? m.Text : "(empty)");
@@ -362,8 +362,8 @@ public partial class MainWindow
 
         var folder = _path == null
             ? null
-            : await StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(_path));
-        string suggested = _path == null ? "Markups" : Path.GetFileNameWithoutExtension(_path) + " markups";
+            : await StorageProvider.TryGetFolderFromPathAsync(System.IO.Path.GetDirectoryName(_path));
+        string suggested = _path == null ? "Markups" : System.IO.Path.GetFileNameWithoutExtension(_path) + " markups";
 
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
@@ -395,7 +395,7 @@ public partial class MainWindow
             // such as "m²" correctly.
             await File.WriteAllTextAsync(path, MarkupCsv(), new UTF8Encoding(true));
             ShowToast($"Exported {_markupRows.Count} markup{(_markupRows.Count == 1 ? "" : "s")} " +
-                      $"to {Path.GetFileName(path)}");
+                      $"to {System.IO.Path.GetFileName(path)}");
         }
         catch (Exception ex)
         {

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -116,7 +117,7 @@ public partial class MainWindow
             ? selection.Text.Copy(selection.Start, selection.End) : "";
         if (copied.Length == 0)
         {
-            ShowToast("Select some text first: drag over it with the Select tool (V), or " + Keys("Ctrl+A") + " for the whole page.", failed: true);
+            ShowToast("Select some text first: drag over it with the Select tool (V), or " + Keys("Ctrl+A") + " for the whole page.", error: true);
             return;
         }
         try
@@ -126,9 +127,9 @@ public partial class MainWindow
             // Short single-line text is echoed back in full; anything longer or multi-line is only
             // counted.
             ShowToast(copied.Length <= 60 && !copied.Contains('\n')
-                ? $"Copied “{copied}”" : $"Copied {copied.Length:N0} characters", failed: false);
+                ? $"Copied “{copied}”" : $"Copied {copied.Length:N0} characters", error: false);
         }
-        catch (Exception error) { ShowToast("Couldn't copy the text: " + error.Message, failed: true); }
+        catch (Exception error) { ShowToast("Couldn't copy the text: " + error.Message, error: true); }
     }
 
     /// <summary>Selects every word on a page's text, ready to copy.</summary>
@@ -145,13 +146,13 @@ public partial class MainWindow
         // text.Length.
         if (text.Copy(0, text.Length).Length == 0)
         {
-            ShowToast(MainWindow.NoTextMessage, failed: true);
+            ShowToast(MainWindow.NoTextMessage, error: true);
             return;
         }
         _textSelection = new TextSelection(page.Source, text, 0, text.Length);
         RefreshTextMarks();
         int number = _pages.IndexOf(page) + 1;
-        ShowToast($"Selected all the text on page {number} · {Keys("Ctrl+C")} to copy", failed: false);
+        ShowToast($"Selected all the text on page {number} · {Keys("Ctrl+C")} to copy", error: false);
     }
 
     /// <summary>What a right-click on a page with a text layer offers: copy the selection, find it, highlight or redact it,
@@ -302,7 +303,7 @@ public partial class MainWindow
         // Clears the old highlights at once, before the first await.
         RefreshTextMarks(); // forget the last document's matches
         // A query that normalises to nothing searches nothing.
-        if (_session is not { } session || PageText.Normalise(query).Length == 0)
+        if (_session is not { } session || PageText.Normalise(query, new List<int>()).Length == 0)
         {
             FindCount.Text = "";
             return;
@@ -356,7 +357,7 @@ public partial class MainWindow
         if (pagesWithText == 0 && _hits.Count == 0)
         {
             FindCount.Text = "No text";
-            ShowToast("This document has no searchable text: it's scanned, or the CAD program exported its text as linework.", failed: true);
+            ShowToast("This document has no searchable text: it's scanned, or the CAD program exported its text as linework.", error: true);
         }
     }
 
@@ -408,7 +409,7 @@ public partial class MainWindow
         double apparentPt = (isText ? Math.Min(box.Width, box.Height) : Math.Max(box.Width, box.Height)) * page.DisplayScale;
         (double wanted, double to) = isText ? (6.0, 14.0) : (30.0, 120.0);
         if (apparentPt < wanted)
-            SetZoom(Math.Min(MaxZoom, _zoom * to / Math.Max(apparentPt, 0.5)), center: null);
+            SetZoom(Math.Min(MaxZoom, _zoom * to / Math.Max(apparentPt, 0.5)), anchor: null);
         var pageRect = PageRect(layoutIndex, PanelOrigin());
         var inView = new Rect(page.ToDisplay(box.TopLeft), page.ToDisplay(box.BottomRight)).Normalize()
             .Translate(pageRect.Position);

@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         // Render the sheet unrotated so the exported width and height line up with the crop's
         // width and height.
         var squared = sheet with { Rotation = 0 };
-        var shot = ImageExport.Render(PdfEditor.Build(source, null, [squared], new(), SaveScales(_doc), null),
+        var shot = ImageExport.Render(PdfEditor.Build(source, null, [squared], new Dictionary<int, ImmutableList<Markup>>(), SaveScales(_doc), null),
             null, 0, photo, null, [], 0, 1, ImageFormat.Png, 90);
         using var exported = SKBitmap.Decode(shot);
         // Expected pixel size of the cropped export; a crop 360 pt wide on a 144 dpi picture
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         _checkingForUpdates = true;
         try
         {
-            if (manual) ShowToast("Checking for a newer version…", persist: false);
+            if (manual) ShowToast("Checking for a newer version…", error: false);
             string version, page;
             try
             {
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             {
                 // Automatic checks fail quietly; only a check the user asked for reports the
                 // error.
-                if (manual) ShowToast("Couldn't reach the website to check for updates: " + ex.Message, persist: true);
+                if (manual) ShowToast("Couldn't reach the website to check for updates: " + ex.Message, error: true);
                 return;
             }
 
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             // A version string that doesn't parse counts as nothing newer.
             if (!Version.TryParse(version, out var latest) || latest <= Edition.Version)
             {
-                if (manual) ShowToast($"Image Tool {Edition.Version} is the latest version", persist: false);
+                if (manual) ShowToast($"Image Tool {Edition.Version} is the latest version", error: false);
                 return;
             }
             if (await Dialogs.ChooseAsync(this, "A newer version is out",
@@ -221,9 +221,9 @@ public partial class MainWindow : Window
             try
             {
                 Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
-                ShowToast("Opening the Image Tool page in your browser", persist: false);
+                ShowToast("Opening the Image Tool page in your browser", error: false);
             }
-            catch (Exception ex) { ShowToast("Couldn't open " + uri.AbsoluteUri + ": " + ex.Message, persist: true); }
+            catch (Exception ex) { ShowToast("Couldn't open " + uri.AbsoluteUri + ": " + ex.Message, error: true); }
         }
         finally { _checkingForUpdates = false; }
     }

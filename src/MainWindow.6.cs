@@ -584,7 +584,7 @@ public partial class MainWindow : Window
         {
             _savedLayout = layout;
             _savedMarkups = markups;
-            _savedScales = scales.Current;
+            _savedScales = (ImmutableDictionary<int, double>)scales.Current;
             UpdateTitle();
             UpdateEditUi();
         }

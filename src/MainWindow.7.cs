@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         if (FindTab(destination) != null)
         {
             ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
-                      "Close it first, or choose another name.", isError: true);
+                      "Close it first, or choose another name.", error: true);
             return;
         }
         // These fields are copied into locals before Task.Run, so the background build works from
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowToast("Couldn't save the locked copy: " + ex.Message, isError: true);
+            ShowToast("Couldn't save the locked copy: " + ex.Message, error: true);
             return;
         }
         var kept = new List<string>();
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
         // The brackets list only the options that were chosen, so with none of them the toast ends
         // in "()".
         ShowToast($"Saved locked copy {Path.GetFileName(destination)} ({string.Join(", ", kept)})",
-                  isError: false);
+                  error: false);
     }
 
     // --- extract pages -----------------------------------------------------------------
@@ -102,10 +102,10 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowToast("Couldn't extract to " + Path.GetFileName(destination) + ": " + ex.Message, isError: true);
+            ShowToast("Couldn't extract to " + Path.GetFileName(destination) + ": " + ex.Message, error: true);
             return;
         }
-        ShowToast("Extracted " + Describe(indices) + " to " + Path.GetFileName(destination), isError: false);
+        ShowToast("Extracted " + Describe(indices) + " to " + Path.GetFileName(destination), error: false);
     }
 
     /// <summary>1-based page numbers collapsed to ranges, e.g. "1-3, 5, 8-9".</summary>
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
         ApplyFormTools();
         ShowToast(_settings.FormTools
             ? "Form tools on: draw fields from the Forms group · double-click a field for its settings · turn off to fill the form in"
-            : "Form tools off: click a field to fill it in", isError: false);
+            : "Form tools off: click a field to fill it in", error: false);
     }
 
     private static string FieldTypeName(FieldType type) => Dialogs.FieldTypeLabel(type);
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
 
         // The field starts with both corners at the click point. Its size is filled in later by
         // whatever consumes DefaultFieldSize.
-        var m = new Markup(_nextMarkupId++, MarkupKind.Field, at, at, Colors.Black);
+        var m = new Markup(_nextMarkupId++, MarkupKind.Field, at, at, Colors.Black, 1);
         return m with { Field = spec };
     }
 
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
             // A dropdown needs its options and a signature field needs its border first.
             Dispatcher.UIThread.Post(async () => await EditFieldAsync(source, field.Id));
         else
-            ShowToast($"Added {field.Field?.Name} · double-click it for its settings", isError: false);
+            ShowToast($"Added {field.Field?.Name} · double-click it for its settings", error: false);
     }
 
     /// <summary>The field's settings window; a renamed field carries its drawn widgets along.</summary>
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             ? "" : field.Text;
         ReplaceMarkup(source, field with { Field = result, Text = text }, "change field");
         if (result.Type == FieldType.Radio) _lastRadioGroup = result.Name;
-        ShowToast($"Updated field “{result.Name}”", isError: false);
+        ShowToast($"Updated field “{result.Name}”", error: false);
     }
 
     /// <summary>Plain click on a field: fill it in where it lies.</summary>
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
                 // the next click.
                 var ticked = field.Text != "Yes";
                 ReplaceMarkup(page.Source, field with { Text = ticked ? "Yes" : "" }, "fill in field");
-                ShowToast($"{(ticked ? "Ticked" : "Unticked")} “{spec.Name}”", isError: false);
+                ShowToast($"{(ticked ? "Ticked" : "Unticked")} “{spec.Name}”", error: false);
                 break;
             case FieldType.Radio:
                 ChooseOption(page.Source, field);
@@ -509,7 +509,7 @@ public partial class MainWindow : Window
                 choices.Open(Scroller);
                 break;
             case FieldType.Signature:
-                ShowToast("Signature fields are signed in Acrobat or Adobe Reader (Fill & Sign), once the form has been saved and sent.", isError: false);
+                ShowToast("Signature fields are signed in Acrobat or Adobe Reader (Fill & Sign), once the form has been saved and sent.", error: false);
                 break;
         }
     }

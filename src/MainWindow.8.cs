@@ -35,7 +35,7 @@ public partial class MainWindow
             ShowToast("Open a drawing set of two or more sheets to link sheet numbers.", true);
             return;
         }
-        EndTextEdit(accept: true);
+        EndTextEdit(commit: true);
         var tab = _doc;
         // The sheet indices from the detector and FindMentions are positions in this list, in page
         // order; source numbers map them back to the pages they stand for.
@@ -324,7 +324,7 @@ public partial class MainWindow
         if (_settings.ReturnToSelect && !_stickyTool && _tool != Tool.Select)
         {
             _tool = Tool.Select;
-            ShowSnapMarker(null);
+            ShowSnapMarker(null, null);
             UpdateToolUi();
         }
     }
@@ -392,14 +392,14 @@ public partial class MainWindow
     {
         // Any text being edited is accepted and an unfinished area is dropped before the tool
         // changes, so neither carries over to the new tool.
-        EndTextEdit(accept: true);
+        EndTextEdit(commit: true);
         CancelArea();
         if (tool != _tool)
         {
             _stickyTool = false;     // switching tools is how you stop repeating one
         }
         _tool = tool;
-        ShowSnapMarker(null);
+        ShowSnapMarker(null, null);
         // Picking a drawing tool drops the selection, so styling changes apply to the next shape
         // and not to an old one.
         if (tool != Tool.Select)

@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         var shown = SelectedMarkup;
         // Handles of the selected markup are tested before any body, so a press on a handle
         // reshapes instead of moving whatever lies beneath.
-        if (shown is not null && _selected?.source == page.Source)
+        if (shown is not null && _selected?.Page == page.Source)
         {
             // The landing line's second point is the grab spot; its first is not tested.
             if (shown.LandingLine is (var bodyEnd, var ignored) && Distance(point, ignored) <= reach * 1.6)
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         }
         var delete = new MenuItem { Header = $"Delete {MarkupName(m)}" };
         delete.InputGesture = new KeyGesture(Key.Delete, KeyModifiers.None);
-        delete.Click += (_, _) => DeleteMarkup(source, m.Id);
+        delete.Click += (_, _) => DeleteMarkup(source, m);
         menu.Items.Add(delete);
         return menu;
     }
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         // otherwise to the left, never closer than 4 to the page edge.
         var boxX = ink.Right + MaxZoom + 120 <= pageWidth ? ink.Right + MaxZoom : Math.Max(4, ink.X - MaxZoom - 120);
         cloud = cloud with { A = cloud.Vertices[0], B = new Point(boxX, Math.Max(4, ink.Y)) };
-        BeginTextEdit(page, cloud.TextOrigin, markup: cloud);
+        BeginTextEdit(page, cloud.TextOrigin, null, pending: cloud);
     }
 
     /// <summary>Is the point within <paramref name="reach"/> of the ellipse's outline — or, when filled, anywhere inside it?</summary>

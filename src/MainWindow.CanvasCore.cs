@@ -179,8 +179,8 @@ public partial class MainWindow
                 Fill: Hatch.CanFill(kind) ? _settings.FillStyle : FillStyle.None,
                 HatchSpacing: _settings.HatchSpacing,
                 Font: _settings.MarkupFont,
-                Heads: kind == MarkupKind.Cloud ? LineEnd.None : _settings.ArrowEnd,
-                DoubleEnded: kind == MarkupKind.Arrow && _settings.ArrowBothEnds,
+                End: kind == MarkupKind.Cloud ? LineEnd.None : _settings.ArrowEnd,
+                BothEnds: kind == MarkupKind.Arrow && _settings.ArrowBothEnds,
                 Landing: kind is MarkupKind.Distance or MarkupKind.Callout ? _settings.Landing : 0);
             // Calibration lines stay solid whatever line type is set, as do kinds that take no
             // line type.
@@ -313,7 +313,7 @@ public partial class MainWindow
                 // A landing drags along its dimension line, which it is pinned to.
                 DragMode.Landing when original.LandingLine is { } span =>
                     original with { Landing = Math.Round(Math.Clamp(
-                        Math.Abs(point.X - span.Start.X), 0, 300)) },
+                        Math.Abs(point.X - span.From.X), 0, 300)) },
                 DragMode.Draw => original with { B = Constrain(original.A, point, shift, original.Kind) },
                 DragMode.HandleA when original.Kind == MarkupKind.Stamp =>
                     original with { A = KeepAspect(original.B, point, Aspect(original)) },
@@ -382,7 +382,7 @@ public partial class MainWindow
         if (mode == DragMode.Draw && DrawingPolyline && !sizeable) { AreaClick(page, committed.A, 1); return; }
         if (mode == DragMode.Draw && committed.Kind == MarkupKind.Link)
         {
-            if (sizeable) _ = NewLinkAsync(page.Source, committed);
+            if (sizeable) _ = AddLinkAsync(page.Source, committed);
             else ShowToast("Drag a box over what should be clickable.", false);
             return;
         }

@@ -27,7 +27,7 @@ public partial class MainWindow
                 // Only fields marked Foreign are filled everywhere; check boxes and radios are
                 // left alone because typed text means nothing to them.
                 var matches = field != null && field.Foreign && field.Name == name
-                    && field.Type is not (FieldType.CheckBox or FieldType.Radio);
+                    && field.Type is not (FieldType.Checkbox or FieldType.Radio);
                 return matches ? m with { Text = text } : m;
             }).ToList();
             // Pages with no change are skipped so no empty undo steps are added.
@@ -306,7 +306,7 @@ public partial class MainWindow
                     // Copied to a local so the background task does not see later changes made by
                     // the loop.
                     var pw = otherPassword;
-                    otherCount = await Task.Run(() => CountPages(other, pw));
+                    otherCount = await Task.Run(() => PdfEditor.CountPages(other, pw));
                     break;
                 }
                 catch (PdfOpenException ex) when (ex.NeedsPassword)

@@ -57,7 +57,7 @@ public partial class MainWindow
         DeleteButton.Click += async (_, _) => await DeletePagesAsync();
         ExtractButton.Click += async (_, _) => await ExtractAsync();
         CombineButton.Click += async (_, _) => await CombineAsync();
-        InsertButton.Click += async (_, _) => await InsertPagesAsync(null, after: false);
+        InsertButton.Click += async (_, _) => await InsertPagesAsync(null, before: false);
         CompressButton.Click += async (_, _) => await CompressAsync();
         LockButton.Click += async (_, _) => await LockForSendingAsync();
         PrintButton.Click += async (_, _) => await PrintAsync();
@@ -67,8 +67,8 @@ public partial class MainWindow
         MenuExtract.Click += async (_, _) => await ExtractAsync();
         // Both insert commands use the page under the current target; with no target
         // FirstOrDefault and LastOrDefault give 0.
-        MenuInsertBefore.Click += async (_, _) => await InsertPagesAsync(TargetIndices().FirstOrDefault(), after: true);
-        MenuInsertAfter.Click += async (_, _) => await InsertPagesAsync(TargetIndices().LastOrDefault(), after: false);
+        MenuInsertBefore.Click += async (_, _) => await InsertPagesAsync(TargetIndices().FirstOrDefault(), before: true);
+        MenuInsertAfter.Click += async (_, _) => await InsertPagesAsync(TargetIndices().LastOrDefault(), before: false);
 
         // Thumbnail drag-reorder: press and drag to move the selected pages to a new place.
         Thumbs.AddHandler(InputElement.PointerPressedEvent, OnThumbPressed, RoutingStrategies.Tunnel);

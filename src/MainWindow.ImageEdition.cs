@@ -280,7 +280,7 @@ public partial class MainWindow : Window
         // once both are clamped to the picture's edges.
         if (x1 - x0 < 2 || y1 - y0 < 2)
         {
-            ShowToast("That crop is too small. Drag the frame's corners out, or Cancel.", warning: true);
+            ShowToast("That crop is too small. Drag the frame's corners out, or Cancel.", error: true);
             return;
         }
         // The whole-pixel rectangle — not the frame dragged — so the preview is the truth.
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowToast("Couldn't crop: " + ex.Message, warning: true);
+            ShowToast("Couldn't crop: " + ex.Message, error: true);
             return;
         }
         PdfSession fresh = await System.Threading.Tasks.Task.Run(() => new PdfSession(cropped));
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
             .Select(m => m.Moved(shift)).ToImmutableList();
         // One more than the largest id in use, in the layout or the slot cache, so the new page's
         // cached render can't clash with an old entry; -1 on empty gives 0.
-        int id = _layout.Select(e => e.Id).Concat(_slotCache.Keys.Select(k => k.entry)).DefaultIfEmpty(-1).Max() + 1;
+        int id = _layout.Select(e => e.Id).Concat(_slotCache.Keys.Select(k => k.Item1)).DefaultIfEmpty(-1).Max() + 1;
         var layout = new List<PageEntry>(_layout);
         layout[place] = new PageEntry(id, fresh0, layout[place].Rotation);
 
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
                 if (e.Key == Key.Enter) { await ApplyCropAsync(); return true; }
                 // Esc cancels the crop only when no drag is running, so it doesn't undo the frame
                 // halfway through a drag.
-                if (e.Key == Key.Escape && _drag == DragKind.None) { RemoveCrop(); return true; }
+                if (e.Key == Key.Escape && _drag == DragMode.None) { RemoveCrop(); return true; }
             }
             return false;
         }
@@ -453,7 +453,7 @@ public partial class MainWindow : Window
         string folder = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
         // A cache hit needs the same folder; BrowseAsync clears the cache to make the next call
         // read the disk.
-        if (_folderCache is { } c && SamePath(c.folder, folder)) return c.files;
+        if (_folderCache is { } c && SamePath(c.FolderKey, folder)) return c.Files;
 
         List<string> files;
         try
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowToast("Couldn't open " + name + ": " + ex.Message, warning: true);
+            ShowToast("Couldn't open " + name + ": " + ex.Message, error: true);
         }
     }
 

@@ -129,7 +129,7 @@ public partial class MainWindow
         }
 
         // The line type: solid, or dashed and so on, for new markups and the selected one.
-        var type = (m is not null && Markup.TakesLineType(m.Kind) ? m.LineType : null) ?? _settings.LineType;
+        var type = (m is not null && Markup.TakesLineType(m.Kind) ? m.LineType : (LineType?)null) ?? _settings.LineType;
         var typeMenu = new MenuItem { Header = $"Line type: {DescribeLineType(type)}" };
         foreach (var t in Enum.GetValues<LineType>())
         {

@@ -221,7 +221,7 @@ public partial class MainWindow
         if (answer is not { } result) return;
         // Typed length over paper length gives ground units per point. A 50 pt line typed as 5000
         // gives 100.
-        var scale = result.Length / lengthPt;
+        var scale = result.Millimetres / lengthPt;
         var apply = result.AllPages ? sameSize : [page.Source];
 
         // The toast numbers the page by its first place in the layout, 1-based.
@@ -297,7 +297,7 @@ public partial class MainWindow
             HatchSpacing: _settings.HatchSpacing, Font: _settings.MarkupFont,
             End: kind == MarkupKind.Arrow ? _settings.ArrowEnd : Markup.DefaultEnd(kind),
             Landing: kind == MarkupKind.Cloud ? _settings.Landing : 0,
-            TwoEnds: kind == MarkupKind.Arrow && _settings.ArrowBothEnds,
+            BothEnds: kind == MarkupKind.Arrow && _settings.ArrowBothEnds,
             LineType: Markup.TakesLineType(kind) ? _settings.LineType : Pdf.LineType.Solid);
     }
 

@@ -265,8 +265,8 @@ public partial class MainWindow
             && !e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         // Snapping applies only to the drawing tools listed and to moving markups or drawing
         // links; other tools are never snapped.
-        return on && (_tool is Tool.Box or Tool.Line or Tool.Arrow or Tool.Ellipse or Tool.Highlight or Tool.PolygonTool or Tool.CloudTool or Tool.DistanceTool or Tool.AreaTool or Tool.Redact or Tool.Stamp
-            || _drag is DragMode.MoveMarkup or DragMode.CreateLink);
+        return on && (_tool is Tool.Rectangle or Tool.Line or Tool.Arrow or Tool.Ellipse or Tool.Highlight or Tool.Polygon or Tool.Cloud or Tool.Distance or Tool.Area or Tool.Redact or Tool.Stamp
+            || _drag is DragMode.Move || _tool is Tool.Link);
     }
 
     // The closest snap point to p on this page.
@@ -287,7 +287,7 @@ public partial class MainWindow
                 var dy = candidate.Point.Y - p.Y;
                 // For example, with a radius of 8, a midpoint 3 away scores 7 and a corner 6 away
                 // scores 6, so the corner wins.
-                var score = Math.Sqrt(dx * dx + dy * dy) + (candidate.Kind == SnapKind.Corner ? 0 : radius / 2);
+                var score = Math.Sqrt(dx * dx + dy * dy) + (candidate.Kind == SnapKind.End ? 0 : radius / 2);
                 if (score < bestScore)
                 {
                     bestScore = score;
@@ -309,7 +309,7 @@ public partial class MainWindow
                 foreach (var candidate in MarkupSnapPoints(m))
                 {
                     var point = candidate.Point;
-                    var wanted = candidate.Kind == SnapKind.Corner ? SnapKinds.Ends : SnapKinds.Midpoints;
+                    var wanted = candidate.Kind == SnapKind.End ? SnapKinds.Ends : SnapKinds.Midpoints;
                     // Markup corners follow the Ends setting and midpoints follow the Midpoints
                     // setting.
                     if (!kinds.HasFlag(wanted)) continue;
@@ -342,7 +342,7 @@ public partial class MainWindow
         {
             for (var i = 0; i < m.Path.Count; i++)
             {
-                yield return (m.Path[i], SnapKind.Corner);
+                yield return (m.Path[i], SnapKind.End);
                 // Each segment adds its midpoint after its second end, so a path of n points gives
                 // n corners and n−1 midpoints.
                 if (i > 0) yield return (new Point((m.Path[i - 1].X + m.Path[i].X) / 2, (m.Path[i - 1].Y + m.Path[i].Y) / 2), SnapKind.Mid);
@@ -355,18 +355,18 @@ public partial class MainWindow
             if (m.Kind == MarkupKind.Ellipse)
             {
                 // A side here is on the curve, not at its corners.
-                yield return (new Point(r.Center.X, r.Top), SnapKind.Corner);
-                yield return (new Point(r.Right, r.Center.Y), SnapKind.Corner);
-                yield return (new Point(r.Center.X, r.Bottom), SnapKind.Corner);
-                yield return (new Point(r.Left, r.Center.Y), SnapKind.Corner);
+                yield return (new Point(r.Center.X, r.Top), SnapKind.End);
+                yield return (new Point(r.Right, r.Center.Y), SnapKind.End);
+                yield return (new Point(r.Center.X, r.Bottom), SnapKind.End);
+                yield return (new Point(r.Left, r.Center.Y), SnapKind.End);
             }
-            else foreach (var c in new[] { r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft }) yield return (c, SnapKind.Corner);
+            else foreach (var c in new[] { r.TopLeft, r.TopRight, r.BottomRight, r.BottomLeft }) yield return (c, SnapKind.End);
         }
         else if (m.Kind is MarkupKind.Area or MarkupKind.Polygon or MarkupKind.Cloud)
         {
-            foreach (var v in m.Vertices) yield return (v, SnapKind.Corner);
+            foreach (var v in m.Vertices) yield return (v, SnapKind.End);
         }
-        else if (m.Kind == MarkupKind.Callout) yield return (m.A, SnapKind.Corner);
+        else if (m.Kind == MarkupKind.Callout) yield return (m.A, SnapKind.End);
     }
 
     // Only the one marker is ever drawn, and wherever the pointer left it. It also forces a

@@ -36,20 +36,7 @@ public partial class MainWindow : Window
     // the last one - the normal way through engineering plans - then needs no
     // directory scan, which on a busy network share is most of the wait.
     private (string FolderKey, List<string> Files)? _folderCache;
-    /// <summary>
-    /// Used for opening images to view. The stamp picker below accepts PNG only.
-    /// </summary>
-    private static readonly FilePickerFileType ImagesFileType = new("Images")
-    {
-        Patterns = ["*.tif", "*.tiff", "*.png", "*.jpg", "*.jpeg", "*.heic", "*.heif"],
-        MimeTypes = ["image/tiff", "image/png", "image/jpeg", "image/heic", "image/heif"],
-    };
 
-    // The preset steps: 25, 33, 50, 67, 75, 90, 100, 125, 150, 200, 300, 400%.
-    // They happen to sit between the fractions a viewer always reaches for:
-    // 50% = 1/2, 75% = 3/4, 200% = 2x, 400% = 4x.
-    private static readonly double[] ZoomSteps =
-        [0.25, 1 / 3.0, 0.5, 2 / 3.0, 3 / 4.0, 0.9, 1, 1.25, 1.5, 2, 3, 4];
 
     // Floors on how far out and in anyone zooms. Without them "zoom in" is a
     // one-way street and nothing gets back to fit-to-width.
@@ -60,11 +47,6 @@ public partial class MainWindow : Window
     /// </summary>
     private const double MaxZoom = 16;
 
-    private static readonly FilePickerFileType PdfFileType = new("PDF documents")
-    {
-        Patterns = ["*.pdf"],
-        MimeTypes = ["application/pdf"],
-    };
     private bool _syncingThumbs;     // a scroll-spy update in flight, so that it doesn't
                                      // feed back into SelectThumbs and scroll the page
 
@@ -118,11 +100,6 @@ public partial class MainWindow : Window
 
     private bool _gripDragging;
     private Dock _gripTarget;
-    /// <summary>
-    /// This single empty list is shared by every empty result, so nothing may ever add to it or
-    /// sort it in place.
-    /// </summary>
-    private static readonly List<PageEntry> NoPages = [];  // one, not one per empty result
     private bool _closeConfirmed;
     private (Point Start, int Index)? _thumbPress; // arms a thumbnail drag
     private bool _thumbDragging;
@@ -149,18 +126,6 @@ public partial class MainWindow : Window
     /// </summary>
     private int _inkDraftId;              // the stroke under way
 
-    // Line weights and text sizes in PDF points - a point is 1/72 inch on paper,
-    // so these read the way a drawing does rather than in unexplained pixels.
-    private static readonly string[] Palette =
-        ["#000000", "#E03131", "#1971C2", "#2F9E44", "#FF9500", "#7048E8"];
-    /// <summary>
-    /// In points, 0.5 is 1/144 inch and 2 is 1/36 inch on paper.
-    /// </summary>
-    private static readonly double[] LineWeights = [0.5, 1, 1.5, 2];
-    /// <summary>
-    /// Also in points: 12pt is one sixth of an inch high.
-    /// </summary>
-    private static readonly double[] TextSizes = [10, 12, 16, 24];
 
     private Tool _tool;
     private (int Page, int Index)? _selected;
@@ -197,44 +162,11 @@ public partial class MainWindow : Window
     // the eraser does, it means erase while I have the pen on its end.
     private bool _stickyTool;
     /// <summary>
-    /// PNG only, because a stamp is kept as PNG bytes in _stamp.
-    /// </summary>
-    private static readonly FilePickerFileType ImageFileType = new("Images")
-    {
-        Patterns = ["*.png"],
-        MimeTypes = ["image/png"],
-    };
-    /// <summary>
     /// Null until a picture is chosen. _stampPixels only means something once this is set.
     /// </summary>
     private byte[] _stamp;                 // the picture, normalised to PNG
     private PixelSize _stampPixels;        // and its size, for keeping the aspect ratio
 
-    // The markup list's two halves: WHAT to count and WHERE to look for it. Kept
-    // separate so a new kind of markup is one entry in the first, not a new
-    // button - and so "counts", which isn't a kind of markup at all, belongs with
-    // them without pretending to be one.
-    private static readonly (MarkupGroup Group, string Title)[] MarkupGroups =
-    [
-        (MarkupGroup.Measurements, "Markup list"),
-        (MarkupGroup.Markings, "Markings"),
-        (MarkupGroup.Counts, "Counts"),
-        (MarkupGroup.Links, "Links"),
-        (MarkupGroup.Notes, "Notes"),
-        (MarkupGroup.Fields, "Form fields"),
-    ];
-
-    // What the list can be limited to, alongside the kind of markup and the page.
-    // Only measurements carry a status - everything else is drawn and will be for
-    // the drawing's whole life - so the control leaves the sheet for the rest
-    // rather than sitting greyed out.
-    private static readonly (MarkupStatus? Status, string Label)[] StatusFilters =
-    [
-        (null, "Any status"),
-        (MarkupStatus.Open, "Open"),
-        (MarkupStatus.Resolved, "Resolved"),
-        (MarkupStatus.Closed, "Closed"),
-    ];
 
     // The markings the list is showing; the selection is wired once for the
     // window's life, so they need to be findable from it. The key is the list
@@ -245,18 +177,7 @@ public partial class MainWindow : Window
     /// user choice.
     /// </summary>
     private bool _syncingMarkupList;
-    private static readonly Dictionary<MarkupStatus, string> StatusColours = new()
-    {
-        [MarkupStatus.Open] = "#D92D20",
-        [MarkupStatus.Resolved] = "#2E7D32",
-        [MarkupStatus.Closed] = "#3F3F46",
-    };
 
-    // Drawing sizes: the ratios a big drawing is actually plotted at. 1:50 is
-    // the one that makes per-drawing calibration worth the bother - it is three
-    // times the 1:20 elevations on the same sheet, exactly where a half-inch
-    // failed probe rules the scale out as a guess.
-    private static readonly int[] PresetRatios = [20, 50, 100, 200];
     /// <summary>
     /// Raised once, so the paper-size warning does not come back on every later measurement in this
     /// window.
@@ -289,11 +210,6 @@ public partial class MainWindow : Window
     private PageView _snapMarkerPage;
 
     private string _stampEntryId;
-    private static readonly FilePickerFileType StampFileType = new("Measurement")
-    {
-        Patterns = ["*.json"],
-        MimeTypes = ["application/json"],
-    };
 
     // A session with no text at all isn't an error, and isn't worth refusing the
     // drag over - the page is almost certainly a scan, or AutoCAD surveying its
@@ -303,10 +219,6 @@ public partial class MainWindow : Window
 
     private TextSelection _textSelection;
     private PageView _selectingPage;     // the page the drag began on
-    /// <summary>
-    /// The cursor is switched only when this value changes, not on every pointer move.
-    /// </summary>
-    private bool _textCursor;            // last state handed to the pointer          
 
     // One search under way and its cancellation source.
     private bool _findDone;
@@ -324,11 +236,6 @@ public partial class MainWindow : Window
     private List<PageEntry> _findLayout;    // the page heights FitTo computed, not 11in each
 
     private const string UpdateUrl = "https://software.example/api/software/latest?tool=image-tool";
-    /// <summary>
-    /// The update check runs at most once per six-hour interval; the address is fixed at build
-    /// time.
-    /// </summary>
-    private static readonly TimeSpan UpdateInterval = TimeSpan.FromHours(6);
 
     /// <summary>
     /// Set while a check is under way, so a second trigger does not start an overlapping request.

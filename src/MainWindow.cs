@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                     // back in Image Tool and move / delete / rotate them like any
                     // other.
                     byte[] data = await Task.Run(() => ImageExport.ToMarkedUpPdf(
-                        _doc.Images!, layout, markups, scales, choice.Quality));
+                        originalBytes, layout, markups, scales));
                     await WriteFileSafelyAsync(path, data);
                 }
                 else
@@ -126,8 +126,8 @@ public partial class MainWindow : Window
                     // go in, keyed by its source index.
                     var single = new Dictionary<int, ImmutableList<Markup>> { [src] = drawable };
                     byte[] data = await Task.Run(() => ImageExport.ToImage(
-                        images[src].Path, layout[cur].Rotation, single, choice.Format,
-                        choice.Quality, cur, scales.For(src), redactions, crop));
+                        originalBytes, images[src], layout[cur].Rotation, single, choice.Format,
+                        choice.Quality, src, scales, choice.Scale, redactions, crop));
                     await WriteFileSafelyAsync(path, data);
                 }
             }
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
             // title and edit controls.
             _savedLayout = layout;
             _savedMarkups = markups;
-            _savedScales = scales.Current;
+            _savedScales = (ImmutableDictionary<int, double>)scales.Current;
             UpdateTitle();
             UpdateEditUi();
             ShowToast("Saved " + Path.GetFileName(path)
@@ -273,9 +273,9 @@ public partial class MainWindow : Window
             // Pending pan, ink, drag and text selection are dropped without committing, since the
             // gesture never finished.
             _panStart = null;
-            EndInk(commit: null);
+            EndInk(null);
             CancelDrag();
-            EndTextSelection(commit: null);
+            EndTextSelection(null);
         };
         Scroller.Cursor = new Cursor(StandardCursorType.Hand);
 
@@ -295,12 +295,12 @@ public partial class MainWindow : Window
             // those prepared events so page-tile placeholders never come from scroll timing.
             if (e.Index >= 0 && e.Index < _thumbs.Count)
             {
-                RequestThumb(_thumbs[e.Index]);
+                RequestThumb(_thumbs[e.Index], 1);
             }
         };
 
         // Tunnel so nested controls (text box, sidebar buttons) don't swallow keys first.
-        AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(InputElement.KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
         // Handlers live on the window itself so drops are received no matter which
         // child control is under the cursor when the files are released.
         AddHandler(DragDrop.DragOverEvent, OnDragOver);
@@ -389,7 +389,7 @@ public partial class MainWindow : Window
         // Images take their own loader; everything else is treated as a PDF.
         if (PdfTool.Pdf.ImageImport.IsImage(path))
         {
-            await OpenImageAsync(path, null, null, focus: true);
+            await OpenImageAsync(path, null, null, viewing: true);
             return;
         }
 
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
             }
             catch (PdfOpenException ex) when (ex.NeedsPassword)
             {
-                password = await Dialogs.AskPasswordAsync(this, name, incorrect: password != null);
+                password = await Dialogs.AskPasswordAsync(this, name, retry: password != null);
                 if (password == null)
                 {
                     break;

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using Avalonia;
 using SkiaSharp;
@@ -8,6 +9,19 @@ namespace PdfTool.Pdf;
 /// </summary>
 public static class ImageExport
 {
+    /// <summary>The picture as a PDF whose markups stay real, re-editable annotations.</summary>
+    public static byte[] ToMarkedUpPdf(byte[] pdf, IReadOnlyList<PageEntry> layout,
+        IReadOnlyDictionary<int, ImmutableList<Markup>> markups, Scales scales) =>
+        PdfEditor.Build(pdf, null, layout, markups, scales);
+
+    /// <summary>One picture with its markups drawn in, redactions covered, cropped, resized by
+    /// <paramref name="resize"/> and turned by <paramref name="rotation"/> quarter turns.</summary>
+    public static byte[] ToImage(byte[] pdf, ImageInfo info, int rotation,
+        IReadOnlyDictionary<int, ImmutableList<Markup>> markups, ImageFormat format, int quality, int source,
+        Scales scales, double resize, IReadOnlyList<Redaction> redactions, Rect? crop) =>
+        Render(PdfEditor.Build(pdf, null, [new PageEntry(0, source, 0)], markups, scales), null, 0, info, crop,
+            redactions, rotation, resize, format, quality);
+
     public static byte[] Render(byte[] pdf, string? password, int pageIndex, ImageInfo info, Rect? crop,
         IReadOnlyList<Redaction> redactions, int quarterTurns, double scale, ImageFormat format, int quality)
     {

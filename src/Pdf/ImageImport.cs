@@ -11,7 +11,8 @@ using SkiaSharp;
 namespace PdfTool.Pdf;
 
 /// <summary>What a picture became in the import: its size, its resolution and what it was.</summary>
-public sealed record ImageInfo(int Width, int Height, double Dpi, string Format);
+/// <param name="Path">The picture's file; for a paste, where it will be saved.</param>
+public sealed record ImageInfo(int Width, int Height, double Dpi, string Format, string Path);
 
 /// <summary>Decodes a picture of almost any common format into a PDF - the page takes the
 /// picture's own size at the picture's own resolution. Besides the usual read set, HEIC/HEIF and AVIF
@@ -43,7 +44,7 @@ public static class ImageImport
             using (bitmap)
             {
                 AddPage(doc, bitmap, dpi);
-                images.Add(new ImageInfo(bitmap.Width, bitmap.Height, dpi, format));
+                images.Add(new ImageInfo(bitmap.Width, bitmap.Height, dpi, format, path));
             }
         }
         using var output = new MemoryStream();

@@ -1,0 +1,99 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using SkiaSharp;
+
+[assembly: AvaloniaTestApplication(typeof(PdfTool.Tests.TestApp))]
+
+namespace PdfTool.Tests;
+
+/// <summary>The program's own App on Avalonia's headless platform, drawing with Skia, with its
+/// settings in a throwaway file.</summary>
+public static class TestApp
+{
+    public static readonly string Folder = Directory.CreateTempSubdirectory("pdftool-tests-").FullName;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new TestFonts();
+        Environment.SetEnvironmentVariable("PDFTOOL_SETTINGS", Path.Combine(Folder, "settings.json"));
+        return AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .WithInterFont();
+    }
+}
+
+/// <summary>PDFsharp has no fonts of its own off Windows: every face is the program's Liberation Sans.</summary>
+sealed class TestFonts : PdfSharp.Fonts.IFontResolver
+{
+    public PdfSharp.Fonts.FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic) => new("Sans");
+    public byte[] GetFont(string faceName) => PdfTool.Pdf.MarkupFonts.Read("LiberationSans-Regular.ttf");
+}
+
+/// <summary>Test inputs the tests make themselves, and ways to drive the real window.</summary>
+public static class Make
+{
+    static int _count;
+
+    public static string NewPath(string extension) =>
+        Path.Combine(TestApp.Folder, $"file{Interlocked.Increment(ref _count)}{extension}");
+
+    /// <summary>A PDF with the given text on each page, a line under it, and real text to find.</summary>
+    public static string Pdf(params string[] pages)
+    {
+        var path = NewPath(".pdf");
+        using var doc = new PdfDocument();
+        var font = new XFont("Arial", 20);
+        foreach (var text in pages)
+        {
+            var page = doc.AddPage();
+            using var g = XGraphics.FromPdfPage(page);
+            g.DrawString(text, font, XBrushes.Black, new XPoint(72, 100));
+            g.DrawLine(XPens.Black, 72, 200, 400, 200);
+        }
+        doc.Save(path);
+        return path;
+    }
+
+    /// <summary>A picture of the given size and format, a colour gradient so pixels differ.</summary>
+    public static string Picture(int width = 300, int height = 200, string extension = ".png")
+    {
+        var path = NewPath(extension);
+        using var bitmap = new SKBitmap(width, height);
+        for (var y = 0; y < height; y++)
+        for (var x = 0; x < width; x++)
+            bitmap.SetPixel(x, y, new SKColor((byte)(x * 255 / width), (byte)(y * 255 / height), 128));
+        var format = extension switch { ".jpg" => SKEncodedImageFormat.Jpeg, ".webp" => SKEncodedImageFormat.Webp, _ => SKEncodedImageFormat.Png };
+        using var data = bitmap.Encode(format, 90);
+        File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    /// <summary>The real main window, shown, with the given files opened through OpenFileAsync.</summary>
+    public static async Task<MainWindow> Window(params string[] files)
+    {
+        var window = new MainWindow { Width = 1200, Height = 800 };
+        window.Show();
+        foreach (var file in files) await window.OpenFileAsync(file);
+        await Settle();
+        return window;
+    }
+
+    /// <summary>Lets posted work and background renders finish.</summary>
+    public static async Task Settle(int ms = 200)
+    {
+        for (var i = 0; i < ms / 20; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static T Find<T>(this Window window, string name) where T : Control =>
+        window.FindControl<T>(name) ?? throw new InvalidOperationException($"No control named {name}");
+}

@@ -58,6 +58,8 @@ public class App : Application
             // The update check runs without being awaited, so opening the window never waits on
             // it.
             window.Opened += (_, _) => { _ = window.CheckForUpdatesLaterAsync(); };
+            // Explorer's thumbnail fix-up runs once, off the start-up path, on Windows only.
+            if (OperatingSystem.IsWindows()) ExplorerThumbnails.Run();
 
             // Files named on the command line open once the window is up.
             var paths = (desktop.Args ?? Array.Empty<string>()).Where(File.Exists).ToList();

@@ -86,6 +86,7 @@ public partial class MainWindow : Window
                 ? "Areas will ask for a name (e.g. Living) when finished · Enter or Esc skips"
                 : "Areas won't ask for a name · double-click one to name it", false);
         }));
+        menu.Items.Add(Item("Form tools (design fields)", _settings.FormTools, MenuItemToggleType.CheckBox, ToggleFormTools));
         menu.Items.Add(new Separator());
         menu.Items.Add(compressOnSave);
         menu.Items.Add(compressionLevel);

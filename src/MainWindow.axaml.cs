@@ -235,7 +235,9 @@ public partial class MainWindow : Window
     /// </summary>
     private List<PageEntry> _findLayout;    // the page heights FitTo computed, not 11in each
 
-    private const string UpdateUrl = "https://software.example/api/software/latest?tool=image-tool";
+    /// <summary>A non-empty PDFTOOL_UPDATE_URL points the check elsewhere, as PDFTOOL_SETTINGS does the settings.</summary>
+    private static readonly string UpdateUrl = Environment.GetEnvironmentVariable("PDFTOOL_UPDATE_URL") is { Length: > 0 } custom
+        ? custom : "https://software.example/api/software/latest?tool=image-tool";
 
     /// <summary>
     /// Set while a check is under way, so a second trigger does not start an overlapping request.

@@ -15,11 +15,19 @@ namespace PdfTool.Tests;
 public static class TestApp
 {
     public static readonly string Folder = Directory.CreateTempSubdirectory("pdftool-tests-").FullName;
+    public static string Opened => Path.Combine(Folder, "opened");
+    public static string Browsed => Path.Combine(Folder, "browsed.txt");
 
     public static AppBuilder BuildAvaloniaApp()
     {
         PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new TestFonts();
         Environment.SetEnvironmentVariable("PDFTOOL_SETTINGS", Path.Combine(Folder, "settings.json"));
+        // The stand-ins for the host programs (open, xdg-open) come first on PATH, as in the README's start.
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PDFTOOL_OPENED", Path.Combine(Folder, "opened"));
+        Environment.SetEnvironmentVariable("PDFTOOL_BROWSED", Path.Combine(Folder, "browsed.txt"));
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })

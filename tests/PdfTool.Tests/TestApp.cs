@@ -1,12 +1,16 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
 
 [assembly: AvaloniaTestApplication(typeof(PdfTool.Tests.TestApp))]
+// One window at a time: the tests share the UI thread and the settings file.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PdfTool.Tests;
 
@@ -15,6 +19,7 @@ namespace PdfTool.Tests;
 public static class TestApp
 {
     public static readonly string Folder = Directory.CreateTempSubdirectory("pdftool-tests-").FullName;
+    public static readonly int UpdatePort = 20000 + Environment.ProcessId % 20000;
     public static string Opened => Path.Combine(Folder, "opened");
     public static string Browsed => Path.Combine(Folder, "browsed.txt");
 
@@ -28,6 +33,7 @@ public static class TestApp
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("PDFTOOL_OPENED", Path.Combine(Folder, "opened"));
         Environment.SetEnvironmentVariable("PDFTOOL_BROWSED", Path.Combine(Folder, "browsed.txt"));
+        Environment.SetEnvironmentVariable("PDFTOOL_UPDATE_URL", $"http://127.0.0.1:{UpdatePort}/latest");
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
@@ -104,4 +110,27 @@ public static class Make
 
     public static T Find<T>(this Window window, string name) where T : Control =>
         window.FindControl<T>(name) ?? throw new InvalidOperationException($"No control named {name}");
+
+    public static void Press(this Control control) =>
+        control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
+
+    /// <summary>Clicks the button of the newest dialog the window has open that reads <paramref name="text"/>.</summary>
+    public static async Task Answer(this Window owner, string text)
+    {
+        await Settle();
+        var dialog = owner.OwnedWindows.Last();
+        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text).Press();
+        await Settle();
+    }
+
+    /// <summary>Opens a button's menu flyout and returns its items, built as the user would see them.</summary>
+    public static async Task<List<MenuItem>> OpenMenu(this Button button)
+    {
+        var menu = (MenuFlyout)button.Flyout!;
+        menu.ShowAt(button);
+        await Settle(100);
+        var items = menu.Items.OfType<MenuItem>().ToList();
+        menu.Hide();
+        return items;
+    }
 }

@@ -1,0 +1,155 @@
+using System.Collections.Immutable;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using PdfTool.Controls;
+using PdfTool.Pdf;
+using Xunit;
+
+namespace PdfTool.Tests;
+
+public class TextTests
+{
+    static List<Markup> Markups(MainWindow w) =>
+        ((ImmutableDictionary<int, ImmutableList<Markup>>)typeof(MainWindow)
+            .GetProperty("_markups", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Values.SelectMany(l => l).ToList();
+
+    /// <summary>A point given in PDF points on the first page, in window coordinates.</summary>
+    static Point At(MainWindow w, double x, double y)
+    {
+        var page = w.GetVisualDescendants().OfType<PageView>().First();
+        return page.TranslatePoint(page.ToDisplay(new Point(x, y)), w)!.Value;
+    }
+
+    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static async Task Press(MainWindow w, Point p, int clicks = 1)
+    {
+        for (int i = 0; i < clicks; i++) { w.MouseDown(p, MouseButton.Left); w.MouseUp(p, MouseButton.Left); }
+        await Make.Settle();
+    }
+
+    static async Task Drag(MainWindow w, Point from, Point to)
+    {
+        w.MouseDown(from, MouseButton.Left);
+        w.MouseMove(to);
+        w.MouseUp(to, MouseButton.Left);
+        await Make.Settle();
+    }
+
+    /// <summary>Types into the focused box, then Esc.</summary>
+    static async Task Type(MainWindow w, string text)
+    {
+        w.KeyTextInput(text);
+        w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        await Make.Settle();
+    }
+
+    static string? Editing(MainWindow w) => w.Find<Canvas>("EditLayer").Children.OfType<TextBox>().SingleOrDefault()?.Text;
+
+    [AvaloniaFact]
+    public async Task TextCalloutAndCloudNotesAreTypedAndEditedAgain()
+    {
+        var w = await Make.Window(Make.Pdf("notes"));
+        Click(w.Find<Button>("TextToolButton"));
+        await Press(w, At(w, 300, 300));
+        await Type(w, "Hello");
+        // A double-click opens the text again, selected; a click away keeps the edit.
+        await Press(w, At(w, 303, 305), 2);
+        Assert.Equal("Hello", Editing(w));
+        w.KeyTextInput("Bye");
+        await Press(w, At(w, 500, 100));
+        Assert.Null(Editing(w));
+        Click(w.Find<Button>("CalloutToolButton"));
+        await Drag(w, At(w, 100, 500), At(w, 200, 450));
+        await Type(w, "Why?");
+        Click(w.Find<Button>("CloudToolButton"));
+        await Drag(w, At(w, 100, 600), At(w, 200, 700));
+        await Type(w, "Check");
+        Assert.Equal([(MarkupKind.Text, "Bye"), (MarkupKind.Callout, "Why?"), (MarkupKind.Cloud, "Check")],
+            Markups(w).Select(m => (m.Kind, m.Text)));
+    }
+
+    [AvaloniaFact]
+    public async Task EmptyOrUnchangedTextAddsNothing()
+    {
+        var w = await Make.Window(Make.Pdf("notes"));
+        var undo = w.Find<Button>("UndoButton");
+        Click(w.Find<Button>("TextToolButton"));
+        await Press(w, At(w, 300, 300));
+        await Type(w, "");
+        Assert.Empty(Markups(w));
+        Click(w.Find<Button>("TextToolButton"));
+        await Press(w, At(w, 300, 300));
+        await Type(w, "Same");
+        // Opened and closed with its text unchanged: one undo still takes the box away.
+        await Press(w, At(w, 303, 305), 2);
+        Assert.Equal("Same", Editing(w));
+        await Type(w, "Same");
+        Click(undo);
+        Assert.Empty(Markups(w));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FindSearchesAsYouTypeStepsAndCloses()
+    {
+        var w = await Make.Window(Make.Pdf("quick brown fox", "brown again"));
+        Click(w.Find<Button>("FindButton"));
+        Assert.True(w.Find<Border>("FindBar").IsVisible);
+        w.KeyTextInput("brown");
+        await Make.Settle(600);
+        var count = w.Find<TextBlock>("FindCount");
+        Assert.Equal("1 of 2", count.Text);
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal("2 of 2", count.Text);
+        w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Shift);
+        Assert.Equal("1 of 2", count.Text);
+        Click(w.Find<Button>("FindNextButton"));
+        Assert.Equal("2 of 2", count.Text);
+        w.KeyTextInput("zebra");
+        await Make.Settle(600);
+        Assert.Equal("No matches", count.Text);
+        w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+        Assert.False(w.Find<Border>("FindBar").IsVisible);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SelectedTextIsCopied()
+    {
+        var w = await Make.Window(Make.Pdf("quick brown fox"));
+        var items = new List<MenuItem>();
+        using var loaded = Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m));
+        async Task<string?> Copied() => (await w.Clipboard!.TryGetTextAsync())?.Trim();
+        async Task Menu(string header)
+        {
+            w.MouseDown(At(w, 80, 93), MouseButton.Right);
+            w.MouseUp(At(w, 80, 93), MouseButton.Right);
+            await Make.Settle();
+            items.Last(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await Make.Settle();
+        }
+        w.MouseMove(At(w, 70, 93));   // the page's text is read when first pointed at
+        await Make.Settle();
+        await Menu("Select all text on this page");
+        await Menu("Copy");
+        Assert.Equal("quick brown fox", await Copied());
+        await Drag(w, At(w, 70, 93), At(w, 128, 93));
+        w.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+        await Make.Settle();
+        Assert.Equal("quick", await Copied());
+        w.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        await Make.Settle();
+        w.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);
+        await Make.Settle();
+        Assert.Equal("quick brown fox", await Copied());
+        w.Close();
+    }
+}

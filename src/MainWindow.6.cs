@@ -412,6 +412,7 @@ public partial class MainWindow : Window
         if (ReferenceEquals(layout, _layout))
         {
             RefreshMarkups();
+            UpdateScaleUi();
             UpdateTitle();
             UpdateEditUi();
             return;

@@ -565,7 +565,7 @@ public static class MarkupPainter
                     double hint = System.Math.Min(8, box.Height * 0.4);
                     // 0.905 times the text size is the ascent offset used here, so the hint's
                     // baseline lands 3 units above the box bottom.
-                    DrawText(context, "Sign here", new Point(box.X + 3, box.Bottom - 3 - 0.905 * hint),
+                    if (hint > 0) DrawText(context, "Sign here", new Point(box.X + 3, box.Bottom - 3 - 0.905 * hint),
                         hint, MarkupFont.Standard, FieldHint);
                     break;
                 }

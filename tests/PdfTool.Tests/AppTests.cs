@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using PdfTool.Pdf;
+using Xunit;
+
+namespace PdfTool.Tests;
+
+/// <summary>Jobs 42 to 46: the tool strip, settings, the update check, the Windows-only parts.</summary>
+public class AppTests
+{
+    static string SettingsText => File.ReadAllText(Environment.GetEnvironmentVariable("PDFTOOL_SETTINGS")!);
+
+    [AvaloniaFact]
+    public async Task ToolStripDocksByMenuAndGripAndKeepsItsToolsAcrossARestart()
+    {
+        var window = await Make.Window(Make.Pdf("dock"));
+        var strip = window.Find<Border>("ToolStrip");
+        var menu = await RightClick(window, strip);
+        menu.Items.OfType<MenuItem>().First(i => i.Header as string == "Right").Press();
+        Assert.Equal(Dock.Right, DockPanel.GetDock(strip));
+        var shown = (MenuItem)menu.Items.OfType<MenuItem>().Last().Items.OfType<MenuItem>().First(i => i.Header as string == "Arrow");
+        shown.IsChecked = false;
+        shown.Press();
+        menu.Close();
+        Assert.False(window.Find<Button>("ArrowToolButton").IsVisible);
+
+        // The grip dragged to the bottom of the page area docks the strip there.
+        await Make.Settle(100);
+        var grip = window.Find<Border>("ToolGrip");
+        var from = grip.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(new Point(600, 780), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(new Point(600, 780), MouseButton.Left);
+        Assert.Equal(Dock.Bottom, DockPanel.GetDock(strip));
+
+        // Double-clicking a tool keeps it on.
+        window.Find<Button>("LineToolButton").RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        Assert.Contains("stays on", window.Find<TextBlock>("ToastText").Text);
+        window.Close();
+
+        var again = await Make.Window();
+        Assert.Equal(Dock.Bottom, DockPanel.GetDock(again.Find<Border>("ToolStrip")));
+        Assert.False(again.Find<Button>("ArrowToolButton").IsVisible);
+        var restore = await RightClick(again, again.Find<Border>("ToolStrip"));
+        restore.Items.OfType<MenuItem>().First(i => i.Header as string == "Left").Press();
+        restore.Items.OfType<MenuItem>().Last().Items.OfType<MenuItem>().First(i => i.Header as string == "Show all tools").Press();
+        restore.Close();
+        again.Close();
+    }
+
+    static async Task<ContextMenu> RightClick(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(20, 5), window)!.Value;
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        await Make.Settle(100);
+        return control.ContextMenu!;
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsMenuChoicesTakeEffectAndAreKept()
+    {
+        var window = await Make.Window(Make.Pdf("settings"));
+        var items = await window.Find<Button>("SettingsButton").OpenMenu();
+        items.First(i => i.Header as string == "Return to Select after each markup").Press();
+        Assert.Contains("\"ReturnToSelect\": false", SettingsText);
+        items.First(i => i.Header as string == "Form tools (design fields)").Press();
+        Assert.True(window.Find<Button>("TextFieldButton").IsVisible);
+        Assert.Contains("\"FormTools\": true", SettingsText);
+        items.First(i => i.Header as string == "Compress on save").Items.OfType<MenuItem>()
+            .First(i => i.Header as string == "Never").Press();
+        Assert.Contains("\"CompressOnSave\": \"Never\"", SettingsText);
+
+        // Turned back, from the menu as it is rebuilt.
+        items = await window.Find<Button>("SettingsButton").OpenMenu();
+        items.First(i => i.Header as string == "Return to Select after each markup").Press();
+        items.First(i => i.Header as string == "Form tools (design fields)").Press();
+        Assert.False(window.Find<Button>("TextFieldButton").IsVisible);
+        Assert.Contains("\"ReturnToSelect\": true", SettingsText);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CheckNowOffersANewerVersionSaysWhenCurrentAndWhenUnreachable()
+    {
+        var window = await Make.Window();
+        async Task<string?> CheckNow()
+        {
+            var items = await window.Find<Button>("SettingsButton").OpenMenu();
+            items.First(i => (i.Header as string)!.StartsWith("Check for updates now")).Press();
+            await Make.Settle(1500);
+            return window.Find<TextBlock>("ToastText").Text;
+        }
+
+        Assert.Contains("Couldn't reach", await CheckNow());
+        using (UpdateServer("1.0.0"))
+            Assert.Contains("is the latest version", await CheckNow());
+        using (UpdateServer("99.1.0"))
+        {
+            await CheckNow();
+            await window.Answer("Download");
+            Assert.Contains("https://downloads.example/image-tool/99.1.0", File.ReadAllText(TestApp.Browsed));
+        }
+        window.Close();
+    }
+
+    static IDisposable UpdateServer(string version)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        var server = Process.Start(new ProcessStartInfo("python3",
+            [Path.Combine(root, "stubs", "update-server.py"), version, TestApp.UpdatePort.ToString()])
+            { RedirectStandardOutput = true })!;
+        server.StandardOutput.ReadLine();
+        return new Stopper(server);
+    }
+
+    sealed class Stopper(Process server) : IDisposable
+    {
+        public void Dispose() { server.Kill(); server.WaitForExit(); server.Dispose(); }
+    }
+
+    [AvaloniaFact]
+    public async Task WithOpenInTabsOnTheProgramStartsAndOpensItsFilesOffWindows()
+    {
+        var files = new[] { Make.Picture(), Make.Pdf("tabs") };
+        var settings = AppSettings.Load();
+        settings.OpenInTabs = true;
+        settings.Save();
+        Assert.True(SingleInstance.ClaimOrForward(files));
+        var window = await Make.Window(files);
+        Assert.Equal(2, window.Find<StackPanel>("TabsPanel").Children.Count);
+        window.Close();
+    }
+}

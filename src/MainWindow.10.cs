@@ -182,11 +182,11 @@ public partial class MainWindow
         DockPanel.SetDock(page, Dock.Right);
         header.Children.Add(page);
 
-        if (m.Status != MarkupStatus.Open)
+        if (m.Status != MarkupStatus.Open && StatusColours.TryGetValue(m.Status, out var colour))
         {
             var pill = new Border
             {
-                Background = new SolidColorBrush(Color.Parse(StatusColours[m.Status]), 1),
+                Background = new SolidColorBrush(Color.Parse(colour), 1),
                 CornerRadius = new CornerRadius(3),
                 Padding = new Thickness(5, 0),
                 Margin = new Thickness(0, 0, 6, 0),

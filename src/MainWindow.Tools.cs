@@ -48,7 +48,7 @@ public partial class MainWindow
             if (asked == null) return;
             RememberPrintOptions(asked);
 
-            await PrintWithPreviewAsync(bytes, password, layout, markups, scales, name);
+            await PrintWithPreviewAsync(bytes, password, asked.Pages.Select(i => layout[i]).ToList(), markups, scales, name);
             return;
         }
 

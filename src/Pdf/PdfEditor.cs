@@ -142,8 +142,17 @@ public static class PdfEditor
 
     public static int CountPages(byte[] bytes, string? password)
     {
-        using var doc = Open(bytes, password, PdfDocumentOpenMode.Import);
-        return doc.PageCount;
+        try
+        {
+            using var doc = Open(bytes, password, PdfDocumentOpenMode.Import);
+            return doc.PageCount;
+        }
+        // PDFsharp says "A password is required…" or "The specified password is invalid"; callers
+        // ask for one on NeedsPassword.
+        catch (PdfReaderException ex) when (ex.Message.Contains("password"))
+        {
+            throw new PdfOpenException(ex.Message, needsPassword: true);
+        }
     }
 
     private static PdfDocument Open(byte[] bytes, string? password, PdfDocumentOpenMode mode) =>

@@ -1,8 +1,4 @@
 using System.Collections.Immutable;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Input;
-using PdfTool.Controls;
 using PdfTool.Pdf;
 
 namespace PdfTool;

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using BitMiracle.LibTiff.Classic;
 using PdfTool.Pdf;
 using SkiaSharp;
 using Xunit;
@@ -40,18 +39,7 @@ public class CoreTests
     [AvaloniaFact]
     public async Task PdfAndPicturesOpenAndRender()
     {
-        var png = Make.Picture(60, 40);
-        var tiff = Make.NewPath(".tif");
-        using (var t = Tiff.Open(tiff, "w"))
-        {
-            t.SetField(TiffTag.IMAGEWIDTH, 60); t.SetField(TiffTag.IMAGELENGTH, 40);
-            t.SetField(TiffTag.SAMPLESPERPIXEL, 3); t.SetField(TiffTag.BITSPERSAMPLE, 8);
-            t.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB); t.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-            for (var y = 0; y < 40; y++) t.WriteScanline(new byte[180], y);
-        }
-        var heic = Make.NewPath(".heic");
-        Process.Start("heif-enc", [png, "-o", heic])!.WaitForExit();
-        foreach (var path in new[] { Make.Pdf("a"), png, Make.Picture(60, 40, ".jpg"), tiff, heic })
+        foreach (var path in new[] { Make.Pdf("a"), Make.Picture(60, 40), Make.Picture(60, 40, ".jpg"), Make.Tiff(1), Make.Heic() })
         {
             var bytes = File.ReadAllBytes(path);
             using var session = new PdfSession(ImageImport.IsImage(path) ? ImageImport.ToPdf(bytes, path).Pdf : bytes);

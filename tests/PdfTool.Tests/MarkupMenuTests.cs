@@ -58,7 +58,6 @@ public class MarkupMenuTests
 
     static Point Round(Point p) => new(Math.Round(p.X, 3), Math.Round(p.Y, 3));
 
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     static MenuItem? Item(System.Collections.IEnumerable items, string header) =>
         items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == header);
@@ -84,7 +83,7 @@ public class MarkupMenuTests
     public async Task SelectsMovesResizesAndActsFromTheMarkupMenu()   // job 30
     {
         var w = await Make.Window(Make.Pdf("one", "two"));
-        Click(w.Find<Button>("RectToolButton"));
+        w.Find<Button>("RectToolButton").Press();
         await Drag(w, At(w, 300, 400), At(w, 400, 480));
         // Back on Select with the rectangle chosen: its edge moves it, its corner resizes it.
         await Drag(w, At(w, 300, 440), At(w, 320, 450));
@@ -106,32 +105,32 @@ public class MarkupMenuTests
     public async Task RedactionStyleFieldSettingsAndCountNameFromTheMenu()
     {
         var w = await Make.Window(Make.Pdf("one"));
-        Click(w.Find<Button>("RedactToolButton"));
+        w.Find<Button>("RedactToolButton").Press();
         await Drag(w, At(w, 300, 500), At(w, 400, 560));
-        Click(w.Find<Button>("SelectToolButton"));
+        w.Find<Button>("SelectToolButton").Press();
         await RightClick(w, At(w, 350, 530));
         Pick(_menu!.Items, "Looks like…");
         await Make.Settle(100);
         Pick(_menu!.Items, "White box");
         Assert.Equal("White", Assert.Single(Marks(w)).Text);
 
-        Click(w.Find<Button>("TextFieldButton"));
+        w.Find<Button>("TextFieldButton").Press();
         Tap(w, 300, 400);
         await RightClick(w, At(w, 310, 410));
         Pick(_menu!.Items, "Field settings…");
         await Make.Settle(100);
         var dialog = Assert.Single(w.OwnedWindows);
-        Click(dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Cancel"));
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Cancel").Press();
         await Make.Settle(100);
 
-        Click(w.Find<Button>("CountToolButton"));
+        w.Find<Button>("CountToolButton").Press();
         Tap(w, 300, 300);
-        Click(w.Find<Button>("SelectToolButton"));
+        w.Find<Button>("SelectToolButton").Press();
         await RightClick(w, At(w, 300, 300));
         Pick(_menu!.Items, "Name what's counted…");
         await Make.Settle(100);
         w.Find<Canvas>("EditLayer").Children.OfType<TextBox>().Single().Text = "Doors";
-        Click(w.Find<Button>("SelectToolButton"));   // a tool change commits the name
+        w.Find<Button>("SelectToolButton").Press();   // a tool change commits the name
         Assert.Equal("Doors", Marks(w).Single(m => m.Kind == MarkupKind.Count).Text);
     }
 
@@ -139,25 +138,25 @@ public class MarkupMenuTests
     public async Task FillsAndHatchesTheSelectedShapeAndNewOnes()   // job 31
     {
         var w = await Make.Window(Make.Pdf("one"));
-        Click(w.Find<Button>("RectToolButton"));
+        w.Find<Button>("RectToolButton").Press();
         await Drag(w, At(w, 300, 400), At(w, 400, 480));
-        Click(w.Find<WrapPanel>("ColourPanel").Children.OfType<Button>().ElementAt(3));
+        w.Find<WrapPanel>("ColourPanel").Children.OfType<Button>().ElementAt(3).Press();
         Pick(Flyout(w, "WeightButton"), "5 pt");
         Pick(Flyout(w, "FillButton"), Hatch.Describe(FillStyle.Cross));
         Pick(Item(Flyout(w, "FillButton"), "Hatch spacing")!.Items, "Coarse");
         var m = Assert.Single(Marks(w));
         Assert.Equal((Avalonia.Media.Color.Parse("#2E9E44"), 5.0, FillStyle.Cross, 14.0), (m.Color, m.Width, m.Fill, m.HatchSpacing));
         // The choice stays for new shapes, and the menu ticks it with nothing selected.
-        Click(w.Find<Button>("RectToolButton"));
+        w.Find<Button>("RectToolButton").Press();
         await Drag(w, At(w, 100, 300), At(w, 200, 380));
         Assert.Equal(FillStyle.Cross, Marks(w)[1].Fill);
-        Click(w.Find<Button>("SelectToolButton"));
+        w.Find<Button>("SelectToolButton").Press();
         Assert.True(Item(Flyout(w, "FillButton"), Hatch.Describe(FillStyle.Cross))!.IsChecked);
         // The settings are shared with the other tests: back to the defaults.
         Pick(Flyout(w, "FillButton"), Hatch.Describe(FillStyle.None));
         Pick(Item(Flyout(w, "FillButton"), "Hatch spacing")!.Items, "Medium");
         Pick(Flyout(w, "WeightButton"), "2 pt");
-        Click(w.Find<WrapPanel>("ColourPanel").Children.OfType<Button>().First());
+        w.Find<WrapPanel>("ColourPanel").Children.OfType<Button>().First().Press();
     }
 
     [AvaloniaFact]
@@ -169,7 +168,7 @@ public class MarkupMenuTests
         var dialog = w.OwnedWindows.Single();
         dialog.GetVisualDescendants().OfType<TextBox>().Single().Text = "CHECKED";
         dialog.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
-        Click(dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Save stamp"));
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Save stamp").Press();
         await Make.Settle(100);
         Tap(w, 300, 300);
         Assert.NotNull(Assert.Single(Marks(w)).Image);

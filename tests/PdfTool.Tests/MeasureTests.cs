@@ -37,22 +37,12 @@ public class MeasureTests
 
     static async Task Tap(MainWindow w, Point p) => await Drag(w, p, p);
 
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     // The menu item of that header, at any depth.
     static MenuItem? Item(IEnumerable<object?> items, string header) =>
         items.OfType<MenuItem>().Select(i => i.Header as string == header ? i : Item(i.Items, header)).FirstOrDefault(i => i != null);
     static void Choose(IEnumerable<object?> items, string header) => Item(items, header)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     static IEnumerable<object?> Menu(MainWindow w, string button) => ((MenuFlyout)w.Find<Button>(button).Flyout!).Items;
-
-    // Clicks the button of the dialog the window has open.
-    static async Task Answer(MainWindow w, string button)
-    {
-        await Make.Settle(100);
-        var dialog = w.OwnedWindows.Last();
-        Click(dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == button));
-        await Make.Settle(100);
-    }
 
     // Types into the text box that has the focus, and Enter.
     static async Task Type(MainWindow w, string text)
@@ -73,27 +63,27 @@ public class MeasureTests
         var page = Page(w);
         foreach (var length in new[] { 100, 50 })
         {
-            Click(w.Find<Button>("DistanceToolButton"));
+            w.Find<Button>("DistanceToolButton").Press();
             await Drag(w, At(w, 100, 260 + length), At(w, 100 + length * Mm, 260 + length));
         }
         Assert.Equal(["100 mm (paper)", "50 mm (paper)"], Labels(page, MarkupKind.Distance));
 
-        Click(w.Find<Button>("AreaToolButton"));
+        w.Find<Button>("AreaToolButton").Press();
         foreach (var (x, y) in new[] { (100, 400), (100 + 100 * Mm, 400), (100 + 100 * Mm, 400 + 100 * Mm), (100, 400 + 100 * Mm), (100, 400) })
             await Tap(w, At(w, x, y));
         await Type(w, "Kitchen");                    // an area asks for its name
         Assert.Equal(["Kitchen\n0.01 m²  ·  P 0.400 m (paper)"], Labels(page, MarkupKind.Area));
 
-        Click(w.Find<Button>("CountToolButton"));
+        w.Find<Button>("CountToolButton").Press();
         await Tap(w, At(w, 450, 300));
         await Tap(w, At(w, 500, 300));
         // A double-click names what's counted; the next marker takes the name.
-        Click(w.Find<Button>("SelectToolButton"));
+        w.Find<Button>("SelectToolButton").Press();
         await Make.Settle(800);                      // past the double-click time of the placing click
         await Tap(w, At(w, 500, 300));
         await Tap(w, At(w, 500, 300));
         await Type(w, "Socket");
-        Click(w.Find<Button>("CountToolButton"));
+        w.Find<Button>("CountToolButton").Press();
         await Tap(w, At(w, 550, 300));
         Assert.Equal(["", "Socket", "Socket"], page.Markups.Where(m => m.Kind == MarkupKind.Count).Select(m => m.Text));
     }
@@ -103,7 +93,7 @@ public class MeasureTests
     {
         Choose(Menu(w, "SettingsButton"), "Never");
         w.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
-        await Answer(w, "Save");
+        await w.Answer("Save");
         await Make.Settle(300);
         Choose(Menu(w, "SettingsButton"), "Ask each time");
     }
@@ -114,7 +104,7 @@ public class MeasureTests
         var path = Make.Pdf("plan", "detail");
         var w = await Make.Window(path);
         var scale = w.Find<TextBlock>("ScaleText");
-        Click(w.Find<Button>("DistanceToolButton"));
+        w.Find<Button>("DistanceToolButton").Press();
         await Drag(w, At(w, 100, 300), At(w, 100 + 100 * Mm, 300));
         Choose(Menu(w, "ScaleButton"), "1:100");
         Assert.Equal("1:100", scale.Text);
@@ -132,7 +122,7 @@ public class MeasureTests
         var dialog = w.OwnedWindows.Last();
         dialog.GetVisualDescendants().OfType<TextBox>().First().Text = "2.5";
         dialog.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 1;
-        await Answer(w, "Set scale");
+        await w.Answer("Set scale");
         Assert.Equal("1:50", scale.Text);
         Assert.Equal("5,000 mm", Labels(Page(w), MarkupKind.Distance)[0]);
 
@@ -166,7 +156,7 @@ public class MeasureTests
     // Draws a distance between two places given in PDF points and gives back its ends.
     static async Task<(Point, Point)> Measure(MainWindow w, double x1, double y1, double x2, double y2)
     {
-        Click(w.Find<Button>("DistanceToolButton"));
+        w.Find<Button>("DistanceToolButton").Press();
         w.MouseMove(At(w, x1, y1));
         await Make.Settle(100);      // the page's drawing is read for snapping as the pointer comes
         await Drag(w, At(w, x1, y1), At(w, x2, y2));
@@ -191,15 +181,15 @@ public class MeasureTests
         Choose(snap.ContextMenu!.Items, "Nearest point on a line  ○");
 
         // Off from the button, back on from the menu.
-        Click(snap);
+        snap.Press();
         Assert.Equal(new Point(397, 203), (await Measure(w, 397, 203, 350, 400)).Item1);
         Choose(snap.ContextMenu!.Items, "Snapping on");
         Assert.Equal(new Point(72, 200), (await Measure(w, 75, 203, 150, 400)).Item1);
 
         // Right angles square a slanted line up, and come off again.
-        Click(w.Find<Button>("RightAnglesButton"));
+        w.Find<Button>("RightAnglesButton").Press();
         Assert.Equal(new Point(200, 650), (await Measure(w, 100, 650, 200, 670)).Item2);
-        Click(w.Find<Button>("RightAnglesButton"));
+        w.Find<Button>("RightAnglesButton").Press();
         Assert.Equal(new Point(200, 720), (await Measure(w, 100, 700, 200, 720)).Item2);
     }
 
@@ -220,8 +210,8 @@ public class MeasureTests
         var path = Outlined();
         var w = await Make.Window(path);
         var tab = w.Find<ToggleButton>("BookmarksTab");
-        Click(tab);
-        Click(w.Find<Button>("SidebarButton"));
+        tab.Press();
+        w.Find<Button>("SidebarButton").Press();
         await Make.Settle(300);
         Assert.Equal("Bookmarks (3)", tab.Content);
         foreach (var (title, page) in new[] { ("Three", "3"), ("One", "1") })
@@ -231,14 +221,14 @@ public class MeasureTests
             Assert.Equal(page, w.Find<TextBox>("PageBox").Text);
         }
 
-        Click(w.Find<Button>("CountToolButton"));
+        w.Find<Button>("CountToolButton").Press();
         await Tap(w, At(w, 300, 400));
         await Save(w);
         // The tab is remembered (SidebarBookmarks), so the reopened file lists its outline at once.
         var again = await Make.Window(path);
         await Make.Settle(300);
         Assert.Equal("Bookmarks (3)", again.Find<ToggleButton>("BookmarksTab").Content);
-        Click(again.Find<ToggleButton>("PagesTab"));
+        again.Find<ToggleButton>("PagesTab").Press();
     }
 
     // Another app's form: a text field "Name" at the top, a checkbox "Agree", a radio group "Size" (S, L) and a dropdown "Colour".
@@ -304,11 +294,11 @@ public class MeasureTests
 
         // Form tools from the ⋯ menu: a date field, and a signature field whose settings open at once (cancelled).
         Choose(Menu(w, "SettingsButton"), "Form tools (design fields)");
-        Click(w.Find<Button>("DateFieldButton"));
+        w.Find<Button>("DateFieldButton").Press();
         await Tap(w, At(w, 300, 500));
-        Click(w.Find<Button>("SignatureFieldButton"));
+        w.Find<Button>("SignatureFieldButton").Press();
         await Tap(w, At(w, 300, 600));
-        await Answer(w, "Cancel");
+        await w.Answer("Cancel");
         Choose(Menu(w, "SettingsButton"), "Form tools (design fields)");
         await Tap(w, At(w, 350, 620));               // a signature is signed elsewhere: nothing changes
         await Tap(w, At(w, 310, 505));               // fill the new date field
@@ -333,7 +323,7 @@ public class MeasureTests
         await Tap(w, At(w, 100, 500));
         Assert.Empty(w.OwnedWindows);
         await Drag(w, At(w, 100, 500), At(w, 100 + 50 * Mm, 500));
-        await Answer(w, "Cancel");
+        await w.Answer("Cancel");
         Assert.Equal("No scale", scale.Text);
 
         await Drag(w, At(w, 100, 500), At(w, 100 + 50 * Mm, 500));
@@ -341,9 +331,9 @@ public class MeasureTests
         var dialog = w.OwnedWindows.Last();
         dialog.GetVisualDescendants().OfType<TextBox>().First().Text = "2500";
         dialog.GetVisualDescendants().OfType<CheckBox>().First().IsChecked = true;   // all 2 pages of this size
-        await Answer(w, "Set scale");
+        await w.Answer("Set scale");
         Assert.Equal("1:50", scale.Text);
-        Click(w.Find<Button>("NextButton"));
+        w.Find<Button>("NextButton").Press();
         Assert.Equal("1:50", scale.Text);
         w.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
         Assert.Null(Page(w).MmPerPoint);

@@ -9,7 +9,6 @@ using Avalonia.Input.Raw;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using BitMiracle.LibTiff.Classic;
 using PdfSharp.Pdf.IO;
 using PdfTool.Controls;
 using Xunit;
@@ -68,33 +67,11 @@ public class NavigationTests
         }
     }
 
-    static string Tiff(int pages)
-    {
-        var path = Make.NewPath(".tif");
-        using var tif = BitMiracle.LibTiff.Classic.Tiff.Open(path, "w");
-        for (var p = 0; p < pages; p++)
-        {
-            tif.SetField(TiffTag.IMAGEWIDTH, 40); tif.SetField(TiffTag.IMAGELENGTH, 30);
-            tif.SetField(TiffTag.SAMPLESPERPIXEL, 3); tif.SetField(TiffTag.BITSPERSAMPLE, 8);
-            tif.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB); tif.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-            for (var y = 0; y < 30; y++) tif.WriteScanline(Enumerable.Repeat((byte)(y * 8), 120).ToArray(), y);
-            tif.WriteDirectory();
-        }
-        return path;
-    }
-
-    static string Heic()
-    {
-        var path = Make.NewPath(".heic");
-        Process.Start("heif-enc", ["-o", path, Make.Picture(64, 48)])!.WaitForExit();
-        return path;
-    }
-
     [AvaloniaFact] // Job 2
     public async Task OpenButtonOpensEveryPictureFormatAndAPdf()
     {
         var window = await Make.Window();
-        var files = new[] { Make.Picture(), Make.Picture(extension: ".jpg"), Make.Picture(extension: ".webp"), Tiff(2), Heic(), Make.Pdf("a", "b", "c") };
+        var files = new[] { Make.Picture(), Make.Picture(extension: ".jpg"), Make.Picture(extension: ".webp"), Make.Tiff(2), Make.Heic(), Make.Pdf("a", "b", "c") };
         foreach (var (file, pages) in files.Zip([1, 1, 1, 2, 1, 3]))
         {
             Picker.Picks(window, file);

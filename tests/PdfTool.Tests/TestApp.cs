@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BitMiracle.LibTiff.Classic;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using SkiaSharp;
@@ -84,6 +85,30 @@ public static class Make
         var format = extension switch { ".jpg" => SKEncodedImageFormat.Jpeg, ".webp" => SKEncodedImageFormat.Webp, _ => SKEncodedImageFormat.Png };
         using var data = bitmap.Encode(format, 90);
         File.WriteAllBytes(path, data.ToArray());
+        return path;
+    }
+
+    /// <summary>A TIFF of the given number of pages, written with LibTiff.</summary>
+    public static string Tiff(int pages)
+    {
+        var path = NewPath(".tif");
+        using var tif = BitMiracle.LibTiff.Classic.Tiff.Open(path, "w");
+        for (var p = 0; p < pages; p++)
+        {
+            tif.SetField(TiffTag.IMAGEWIDTH, 40); tif.SetField(TiffTag.IMAGELENGTH, 30);
+            tif.SetField(TiffTag.SAMPLESPERPIXEL, 3); tif.SetField(TiffTag.BITSPERSAMPLE, 8);
+            tif.SetField(TiffTag.PHOTOMETRIC, Photometric.RGB); tif.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+            for (var y = 0; y < 30; y++) tif.WriteScanline(Enumerable.Repeat((byte)(y * 8), 120).ToArray(), y);
+            tif.WriteDirectory();
+        }
+        return path;
+    }
+
+    /// <summary>A HEIC picture, made by Debian's heif-enc from a PNG.</summary>
+    public static string Heic()
+    {
+        var path = NewPath(".heic");
+        System.Diagnostics.Process.Start("heif-enc", ["-o", path, Picture(64, 48)])!.WaitForExit();
         return path;
     }
 

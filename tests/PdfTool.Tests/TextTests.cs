@@ -27,7 +27,6 @@ public class TextTests
         return page.TranslatePoint(page.ToDisplay(new Point(x, y)), w)!.Value;
     }
 
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     static async Task Press(MainWindow w, Point p, int clicks = 1)
     {
@@ -57,7 +56,7 @@ public class TextTests
     public async Task TextCalloutAndCloudNotesAreTypedAndEditedAgain()
     {
         var w = await Make.Window(Make.Pdf("notes"));
-        Click(w.Find<Button>("TextToolButton"));
+        w.Find<Button>("TextToolButton").Press();
         await Press(w, At(w, 300, 300));
         await Type(w, "Hello");
         // A double-click opens the text again, selected; a click away keeps the edit.
@@ -66,10 +65,10 @@ public class TextTests
         w.KeyTextInput("Bye");
         await Press(w, At(w, 500, 100));
         Assert.Null(Editing(w));
-        Click(w.Find<Button>("CalloutToolButton"));
+        w.Find<Button>("CalloutToolButton").Press();
         await Drag(w, At(w, 100, 500), At(w, 200, 450));
         await Type(w, "Why?");
-        Click(w.Find<Button>("CloudToolButton"));
+        w.Find<Button>("CloudToolButton").Press();
         await Drag(w, At(w, 100, 600), At(w, 200, 700));
         await Type(w, "Check");
         Assert.Equal([(MarkupKind.Text, "Bye"), (MarkupKind.Callout, "Why?"), (MarkupKind.Cloud, "Check")],
@@ -81,18 +80,18 @@ public class TextTests
     {
         var w = await Make.Window(Make.Pdf("notes"));
         var undo = w.Find<Button>("UndoButton");
-        Click(w.Find<Button>("TextToolButton"));
+        w.Find<Button>("TextToolButton").Press();
         await Press(w, At(w, 300, 300));
         await Type(w, "");
         Assert.Empty(Markups(w));
-        Click(w.Find<Button>("TextToolButton"));
+        w.Find<Button>("TextToolButton").Press();
         await Press(w, At(w, 300, 300));
         await Type(w, "Same");
         // Opened and closed with its text unchanged: one undo still takes the box away.
         await Press(w, At(w, 303, 305), 2);
         Assert.Equal("Same", Editing(w));
         await Type(w, "Same");
-        Click(undo);
+        undo.Press();
         Assert.Empty(Markups(w));
         w.Close();
     }
@@ -101,7 +100,7 @@ public class TextTests
     public async Task FindSearchesAsYouTypeStepsAndCloses()
     {
         var w = await Make.Window(Make.Pdf("quick brown fox", "brown again"));
-        Click(w.Find<Button>("FindButton"));
+        w.Find<Button>("FindButton").Press();
         Assert.True(w.Find<Border>("FindBar").IsVisible);
         w.KeyTextInput("brown");
         await Make.Settle(600);
@@ -111,7 +110,7 @@ public class TextTests
         Assert.Equal("2 of 2", count.Text);
         w.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Shift);
         Assert.Equal("1 of 2", count.Text);
-        Click(w.Find<Button>("FindNextButton"));
+        w.Find<Button>("FindNextButton").Press();
         Assert.Equal("2 of 2", count.Text);
         w.KeyTextInput("zebra");
         await Make.Settle(600);

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -46,27 +45,6 @@ public class NavigationTests
         await w.Answer(button);
     }
 
-    /// <summary>Headless has no file picker, and IStorageProvider can't be implemented in code: a proxy
-    /// over the window's own provider picks these files (none: cancelled) and passes the rest on.</summary>
-    public class Picker : DispatchProxy
-    {
-        IStorageProvider _real = null!;
-        string[] _files = [];
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "OpenFilePickerAsync" => Task.WhenAll(_files.Select(f => _real.TryGetFileFromPathAsync(f)))
-                .ContinueWith(t => (IReadOnlyList<IStorageFile>)t.Result.Select(f => f!).ToList()),
-            _ => method.Invoke(_real, args),
-        };
-
-        public static void Picks(Window w, params string[] files)
-        {
-            var picker = (Picker)(object)Create<IStorageProvider, Picker>();
-            (picker._real, picker._files) = (w.StorageProvider, files);
-            typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, picker);
-        }
-    }
-
     [AvaloniaFact] // Job 2
     public async Task OpenButtonOpensEveryPictureFormatAndAPdf()
     {
@@ -74,7 +52,7 @@ public class NavigationTests
         var files = new[] { Make.Picture(), Make.Picture(extension: ".jpg"), Make.Picture(extension: ".webp"), Make.Tiff(2), Make.Heic(), Make.Pdf("a", "b", "c") };
         foreach (var (file, pages) in files.Zip([1, 1, 1, 2, 1, 3]))
         {
-            Picker.Picks(window, file);
+            Picker.Queue(file);
             Click(window, "OpenButton");
             await Make.Settle();
             Assert.StartsWith(Path.GetFileName(file), window.Title);
@@ -87,7 +65,7 @@ public class NavigationTests
     public async Task DroppedFilesOpenAndOthersAreLeft()
     {
         var window = await Make.Window();
-        Picker.Picks(window);
+        Picker.Queue([null]);
         Click(window, "EmptyOpenButton");
         await Make.Settle();
         Assert.True(window.Find<StackPanel>("EmptyState").IsVisible);
@@ -114,7 +92,7 @@ public class NavigationTests
             doc.Save(path);
         }
         var window = await Make.Window();
-        Picker.Picks(window, path);
+        Picker.Queue(path, path);
         Click(window, "OpenButton");
         await window.Answer("Cancel");
         Assert.True(window.Find<StackPanel>("EmptyState").IsVisible);

@@ -1,10 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Platform;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Platform.Storage;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using System.Reflection;
@@ -14,39 +12,6 @@ using SkiaSharp;
 using Xunit;
 
 namespace PdfTool.Tests;
-
-/// <summary>The headless platform has no file pickers: this stands in for the system's, handing
-/// each picker the next answer queued (a path, several joined by '|' to open; null is Cancel). It is
-/// registered the way Avalonia lets an app replace its storage provider, and built as a proxy
-/// because Avalonia 12 lets no app class implement IStorageProvider.</summary>
-public class Picker : DispatchProxy, IStorageProviderFactory
-{
-    static readonly Queue<string?> Answers = new();
-    /// <summary>Sets the answers; call it before the window's first picker. Each test has its own
-    /// locator, whose registering side is public at run time, not in the reference assembly.</summary>
-    public static void Queue(params string?[] answers)
-    {
-        var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-        locator.GetType().GetMethod("BindToSelf")!.MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, [new Picker()]);
-        Answers.Clear();
-        foreach (var answer in answers) Answers.Enqueue(answer);
-    }
-
-    public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider, Picker>();
-
-    static IStorageFile File(string path) => (IStorageFile)Activator.CreateInstance(typeof(IStorageFile).Assembly
-        .GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(path))!;
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-    {
-        "get_CanOpen" or "get_CanSave" => true,
-        "SaveFilePickerAsync" => Task.FromResult(Answers.Dequeue() is { } path ? File(path) : null),
-        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(
-            Answers.Dequeue() is { } paths ? paths.Split('|').Select(File).ToList() : []),
-        "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
-        _ => throw new NotSupportedException(method.Name),
-    };
-}
 
 /// <summary>Jobs 14 to 16 and 18 to 23: extract, insert, combine, save, compress, lock, print, export.</summary>
 public class SavingTests

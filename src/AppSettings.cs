@@ -105,7 +105,7 @@ public sealed class AppSettings
         try
         {
             // Creates the folder on first save; doing nothing if it already exists.
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            Directory.CreateDirectory(Folder);
             // The whole file is rewritten on each save, so keys the current class does not know
             // are dropped.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));

@@ -130,6 +130,8 @@ public partial class MainWindow : Window
         tab.Bytes = bytes;
         tab.Path = path;
         ResetLayout(session.PageCount, markups);
+        // The pages are drawn again from the new session, as LoadSession has them drawn.
+        QueueUpdate();
         // The file was just written to this path, so later saves there need no overwrite prompt.
         _overwriteConfirmed = true;
         ReadScalesInBackground(tab);

@@ -336,8 +336,10 @@ public partial class MainWindow : Window
   {
     base.OnPropertyChanged(change);
     // Leaving full screen by other means, such as the OS, also ends reader mode so its state is
-    // restored.
-    if (change.Property == WindowStateProperty && _reader && WindowState != WindowState.FullScreen)
+    // restored. Only a change from full screen counts: on X11 the state is granted later, and
+    // asking for it reports the state the window still has.
+    if (change.Property == WindowStateProperty && _reader && WindowState != WindowState.FullScreen
+        && change.GetOldValue<WindowState>() == WindowState.FullScreen)
       SetReader(false);
   }
 

@@ -25,7 +25,7 @@ public partial class MainWindow
     {
         EndTextEdit(true);
         var openTabs = _tabs.Where(t => t.Session != null).Select(t => new CombineSource(t.Name, "Open tab",
-            t.Session!.PageCount, () => PdfEditor.Build(t.Bytes!, t.Password, t.Layout, t.Markups, SaveScales(t)))).ToList();
+            t.Layout.Count, () => PdfEditor.Build(t.Bytes!, t.Password, t.Layout, t.Markups, SaveScales(t)))).ToList();
         var list = await CombineDialog.ShowAsync(this, openTabs, PdfFileType, m => ShowToast(m, true));
         if (list is not { Count: > 0 }) return;
         var destination = await PickSavePathAsync("Save combined PDF", "Combined.pdf");

@@ -46,13 +46,15 @@ public partial class MainWindow
         // Rebuilt from the tab's own slots at its own zoom, without scrolling or fitting, so it
         // comes back where it was left.
         ApplyLayout(_layout, _layout.ElementAtOrDefault(_currentPage)?.Id, null, scroll: false);
-        // Like LoadSession: the offset waits until the new pages have been measured.
+        // Like LoadSession: the fit and the offset wait until the new pages have been measured. A
+        // tab opened while another was opening never had its first fit, so a fitted tab is fitted here.
         Dispatcher.UIThread.Post(() =>
         {
             if (_doc != tab)
             {
                 return;
             }
+            ApplyFit();
             Scroller.Offset = tab.Offset;
             UpdateZoomText();
             UpdatePageUi();

@@ -37,7 +37,6 @@ public partial class MainWindow : Window
     // directory scan, which on a busy network share is most of the wait.
     private (string FolderKey, List<string> Files)? _folderCache;
 
-
     // Floors on how far out and in anyone zooms. Without them "zoom in" is a
     // one-way street and nothing gets back to fit-to-width.
     private const double MinZoom = 0.05;
@@ -126,7 +125,6 @@ public partial class MainWindow : Window
     /// </summary>
     private int _inkDraftId;              // the stroke under way
 
-
     private Tool _tool;
     private (int Page, int Index)? _selected;
     private DragMode _drag;
@@ -166,7 +164,6 @@ public partial class MainWindow : Window
     /// </summary>
     private byte[] _stamp;                 // the picture, normalised to PNG
     private PixelSize _stampPixels;        // and its size, for keeping the aspect ratio
-
 
     // The markings the list is showing; the selection is wired once for the
     // window's life, so they need to be findable from it. The key is the list

@@ -11,8 +11,7 @@ using SkiaSharp;
 namespace PdfTool.Pdf;
 
 /// <summary>What a picture became in the import: its size, its resolution and what it was.</summary>
-/// <param name="Path">The picture's file; for a paste, where it will be saved.</param>
-public sealed record ImageInfo(int Width, int Height, double Dpi, string Format, string Path);
+public sealed record ImageInfo(int Width, int Height, double Dpi, string Format);
 
 /// <summary>Decodes a picture of almost any common format into a PDF - the page takes the
 /// picture's own size at the picture's own resolution. Besides the usual read set, HEIC/HEIF and AVIF
@@ -44,7 +43,7 @@ public static class ImageImport
             using (bitmap)
             {
                 AddPage(doc, bitmap, dpi);
-                images.Add(new ImageInfo(bitmap.Width, bitmap.Height, dpi, format, path));
+                images.Add(new ImageInfo(bitmap.Width, bitmap.Height, dpi, format));
             }
         }
         using var output = new MemoryStream();

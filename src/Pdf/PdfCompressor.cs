@@ -17,8 +17,9 @@ public static class PdfCompressor
     public static void Apply(PdfDocument doc, CompressionLevel level)
     {
         doc.Options.NoCompression = false;
-        doc.Options.CompressContentStreams = true;
-        doc.Options.FlateEncodeMode = PdfFlateEncodeMode.BestCompression;
+        // PDFsharp's own deflate (PdfStream.Zip, and content streams on save) leaves its data
+        // unfinished, so it compresses nothing: the streams are deflated below.
+        doc.Options.CompressContentStreams = false;
 
         var objects = doc.Internals.GetAllObjects().OfType<PdfDictionary>().ToList();
         var (maxPixels, quality) = level switch
@@ -50,7 +51,13 @@ public static class PdfCompressor
         // compression overhead can outweigh any saving.
         foreach (var dict in objects)
             if (dict.Stream is { Length: > 64 } && !dict.Elements.ContainsKey("/Filter"))
-                dict.Stream.Zip();
+            {
+                using var zipped = new MemoryStream();
+                using (var zlib = new System.IO.Compression.ZLibStream(zipped, System.IO.Compression.CompressionLevel.SmallestSize))
+                    zlib.Write(dict.Stream.Value);
+                dict.Stream.Value = zipped.ToArray();
+                dict.Elements.SetName("/Filter", "/FlateDecode");
+            }
     }
 
     /// <summary>Re-encodes an 8-bit grey or RGB image as JPEG at a capped size and quality.</summary>

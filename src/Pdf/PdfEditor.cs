@@ -50,8 +50,8 @@ public static class PdfEditor
             // example, 270 plus one quarter turn gives 0.
             page.Rotate = Rotated(page.Rotate, layout[target].Rotation);
         }
-        // Rebuild a missing outline from the original's bookmarks.
-        if (((PdfDictionary)doc.Internals.Catalog).Elements.GetDictionary("/Outlines") is null)
+        // The outline is rebuilt from the original's bookmarks, so that none points at a dropped page.
+        if (((PdfDictionary)doc.Internals.Catalog).Elements.GetDictionary("/Outlines") is not null)
         {
             var outline = PdfSession.ReadBookmarks(original, password);
             if (outline is { Count: > 0 })

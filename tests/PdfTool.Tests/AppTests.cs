@@ -45,8 +45,14 @@ public class AppTests
         var again = await Make.Window();
         Assert.Equal(Dock.Bottom, DockPanel.GetDock(again.Find<Border>("ToolStrip")));
         Assert.False(again.Find<Button>("ArrowToolButton").IsVisible);
+        // Turned across the bottom strip, the grip still shows inside it, and dragging it docks the strip left.
+        var turned = again.Find<Border>("ToolGrip");
+        var centre = turned.TranslatePoint(new Point(15, 7), again)!.Value;
+        again.MouseDown(centre, MouseButton.Left);
+        again.MouseMove(new Point(60, 400), RawInputModifiers.LeftMouseButton);
+        again.MouseUp(new Point(60, 400), MouseButton.Left);
+        Assert.Equal(Dock.Left, DockPanel.GetDock(again.Find<Border>("ToolStrip")));
         var restore = await RightClick(again, again.Find<Border>("ToolStrip"));
-        restore.Items.OfType<MenuItem>().First(i => i.Header as string == "Left").Press();
         restore.Items.OfType<MenuItem>().Last().Items.OfType<MenuItem>().First(i => i.Header as string == "Show all tools").Press();
         restore.Close();
         again.Close();

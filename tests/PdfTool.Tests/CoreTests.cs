@@ -99,7 +99,7 @@ public class CoreTests
     [AvaloniaFact]
     public void RenderOfACropHasTheCropSize()
     {
-        var info = new ImageInfo(300, 200, 144, "PNG", "p.png");
+        var info = new ImageInfo(300, 200, 144, "PNG");
         var png = ImageExport.Render(File.ReadAllBytes(Make.Pdf("a")), null, 0, info, new Rect(10, 20, 100, 50), [], 1, 1, ImageFormat.Png, 90);
         using var bitmap = SKBitmap.Decode(png);
         Assert.Equal((100, 200), (bitmap.Width, bitmap.Height));

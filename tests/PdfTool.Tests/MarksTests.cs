@@ -220,6 +220,9 @@ public class MarksTests
         Assert.Equal(["Blur", "Black"], Marks(pdf, MarkupKind.Redact).Select(m => m.Text));
         await Save(pdf);
         Assert.Contains("redactions applied", Toast(pdf));
+        // The reloaded page is drawn from the new file at once, not left on its stretched thumbnail.
+        Assert.NotNull(typeof(PageView).GetField("_base", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .GetValue(pdf.GetVisualDescendants().OfType<PageView>().First()));
         Assert.Equal(["keep", "keep"], new[] { Words(path, 0), Words(path, 1) });
         pdf.Close();
     }

@@ -146,10 +146,22 @@ public class MarkupMenuTests
         Pick(Item(Flyout(w, "FillButton"), "Hatch spacing")!.Items, "Coarse");
         var m = Assert.Single(Marks(w));
         Assert.Equal((Avalonia.Media.Color.Parse("#2E9E44"), 5.0, FillStyle.Cross, 14.0), (m.Color, m.Width, m.Fill, m.HatchSpacing));
+        // A colour clicked on the custom picker's spectrum recolours the shape and joins the recent colours.
+        w.Find<Button>("CustomColourButton").Press();
+        await Make.Settle();
+        var picker = w.OwnedWindows.Last();
+        var spectrum = picker.GetVisualDescendants().OfType<Avalonia.Controls.Primitives.ColorSpectrum>().First();
+        var p = spectrum.TranslatePoint(new Point(spectrum.Bounds.Width / 4, spectrum.Bounds.Height / 4), picker)!.Value;
+        picker.MouseDown(p, MouseButton.Left);
+        picker.MouseUp(p, MouseButton.Left);
+        await w.Answer("Use colour");
+        var custom = Marks(w)[0].Color;
+        Assert.NotEqual(m.Color, custom);
+        Assert.Equal($"#{custom.R:X2}{custom.G:X2}{custom.B:X2}", ToolTip.GetTip(w.Find<WrapPanel>("RecentColourPanel").Children[0]));
         // The choice stays for new shapes, and the menu ticks it with nothing selected.
         w.Find<Button>("RectToolButton").Press();
         await Drag(w, At(w, 100, 300), At(w, 200, 380));
-        Assert.Equal(FillStyle.Cross, Marks(w)[1].Fill);
+        Assert.Equal((FillStyle.Cross, custom), (Marks(w)[1].Fill, Marks(w)[1].Color));
         w.Find<Button>("SelectToolButton").Press();
         Assert.True(Item(Flyout(w, "FillButton"), Hatch.Describe(FillStyle.Cross))!.IsChecked);
         // The settings are shared with the other tests: back to the defaults.

@@ -199,6 +199,22 @@ public class NavigationTests
         Key(window, PhysicalKey.F11);
         Assert.False(toolbar.IsVisible);
         window.Close();
+
+        // On X11 full screen comes after it is asked for: in the built program under Xvfb, one F11
+        // hides all the chrome (the left of the screen is the reader's black), and Esc brings it back.
+        var (reader, left) = (Make.NewPath(".png"), Make.NewPath(".png"));
+        var run = Process.Start("xvfb-run", ["-a", "-s", "-screen 0 1200x800x24", "sh", "-c",
+            "dotnet \"$1\" \"$2\" & xdotool search --sync --name \"$(basename \"$2\")\"; sleep 3; xdotool key F11; sleep 2; " +
+            "import -window root \"$3\"; xdotool key Escape; sleep 2; import -window root \"$4\"; kill $!",
+            "sh", Path.Combine(AppContext.BaseDirectory, "PdfTool.dll"), Make.Pdf("1", "2"), reader, left])!;
+        Assert.True(run.WaitForExit(60_000));
+        static bool Chrome(string shot)
+        {
+            using var bitmap = SkiaSharp.SKBitmap.Decode(shot);
+            return Enumerable.Range(0, bitmap.Height).Any(y => Enumerable.Range(0, 250).Any(x => bitmap.GetPixel(x, y).Red > 128));
+        }
+        Assert.False(Chrome(reader));
+        Assert.True(Chrome(left));
     }
 
     [AvaloniaFact] // Jobs 10 and 7: a click on a thumbnail goes to its page; selected pages travel together.

@@ -76,6 +76,7 @@ public class SavingTests
         var original = Make.Pdf("one", "two");
         using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(original, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
         {
+            doc.Outlines.Add("First", doc.Pages[0]);
             doc.Outlines.Add("Second", doc.Pages[1]);
             doc.Save(original);
         }
@@ -99,7 +100,7 @@ public class SavingTests
         await window.Answer("Save without compressing");
         await Until(() => File.Exists(path), window);
         Assert.Equal(2, MarkupCount(path));
-        Assert.Equal("Second", Assert.Single(PdfSession.ReadBookmarks(File.ReadAllBytes(path), null)).Title);
+        Assert.Equal(["First", "Second"], PdfSession.ReadBookmarks(File.ReadAllBytes(path), null).Select(b => b.Title));
 
         // Ctrl+S then writes to the new name without asking to overwrite.
         await Drag(window, "LineToolButton", .2, .7, .6, .7);
@@ -113,6 +114,18 @@ public class SavingTests
         var reopened = await Make.Window(path);
         Assert.Equal("1:100", reopened.Find<TextBlock>("ScaleText").Text);
         Assert.Equal("one,two", await Pages(path));
+        // A deleted page takes its bookmark with it and is gone from the file; the other bookmark follows its page.
+        reopened.Find<ListBox>("Thumbs").SelectedIndex = 0;
+        reopened.Find<MenuItem>("MenuDelete").Press();
+        await reopened.Answer("Delete");
+        Keys(reopened, Key.S, PhysicalKey.S);
+        await reopened.Answer("Save");
+        await reopened.Answer("Save without compressing");
+        await Until(() => MarkupCount(path) == 0, reopened);
+        Assert.Equal("two", await Pages(path));
+        var kept = Assert.Single(PdfSession.ReadBookmarks(File.ReadAllBytes(path), null));
+        Assert.Equal(("Second", (int?)0), (kept.Title, kept.Page));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path)), @"/Type\s*/Page\b"));
         reopened.Close();
     }
 
@@ -237,8 +250,13 @@ public class SavingTests
     {
         var file = Make.Pdf("c1");
         var first = Make.Pdf("a1", "a2");
-        var window = await Make.Window(first, Make.Pdf("b1"));
+        var window = await Make.Window(first, Make.Pdf("b1", "b2"));
+        // The dialog counts the pages a tab gives as edited: b2 is deleted.
+        window.Find<ListBox>("Thumbs").SelectedIndex = 1;
+        window.Find<MenuItem>("MenuDelete").Press();
+        await window.Answer("Delete");
         window.Find<Button>("CombineButton").Press();
+        Assert.Equal("2 files, 3 pages", (await InDialog<TextBlock>(window, t => t.Text?.EndsWith(" pages") == true)).Text);
         await window.Answer("Cancel");
 
         await Drag(window, "RectToolButton", .2, .2, .4, .3);
@@ -260,12 +278,13 @@ public class SavingTests
     public async Task CompressesACopyOrOnSaveByTheSetting()
     {
         var original = Make.NewPath(".pdf");
-        using (var doc = new PdfSharp.Pdf.PdfDocument())
+        using (var doc = new PdfSharp.Pdf.PdfDocument { Options = { CompressContentStreams = false } })
         {
             var page = doc.AddPage();
             (page.Width, page.Height) = (PdfSharp.Drawing.XUnit.FromPoint(300), PdfSharp.Drawing.XUnit.FromPoint(200));
             using var g = PdfSharp.Drawing.XGraphics.FromPdfPage(page);
             g.DrawImage(PdfSharp.Drawing.XImage.FromFile(Make.Picture(1500, 1000)), 0, 0, 300, 200);
+            for (var y = 10; y < 200; y += 10) g.DrawLine(PdfSharp.Drawing.XPens.Black, 0, y, 300, y);   // a content stream to deflate
             doc.Save(original);
         }
         var size = new FileInfo(original).Length;
@@ -276,6 +295,7 @@ public class SavingTests
         await window.Answer("Save compressed copy…");
         await Until(() => File.Exists(copy), window);
         Assert.True(new FileInfo(copy).Length < size / 2);
+        Assert.Equal("", Check(copy));
 
         // "Compress on save: Always" saves compressed without asking; Cancel in the dialog saves nothing.
         await CompressOnSave(window, "Ask each time");
@@ -288,8 +308,18 @@ public class SavingTests
         Keys(window, Key.S, PhysicalKey.S);
         await Until(() => new FileInfo(original).Length < size / 2, window);
         Assert.Equal(1, MarkupCount(original));
+        Assert.Equal("", Check(original));
         await CompressOnSave(window, "Ask each time");
         window.Close();
+    }
+
+    /// <summary>What qpdf finds wrong with a PDF's structure and streams: empty when it finds nothing.</summary>
+    static string Check(string path)
+    {
+        using var qpdf = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf", ["--check", path]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var found = qpdf.StandardError.ReadToEnd() + qpdf.StandardOutput.ReadToEnd();
+        qpdf.WaitForExit();
+        return qpdf.ExitCode == 0 ? "" : found;
     }
 
     [AvaloniaFact]

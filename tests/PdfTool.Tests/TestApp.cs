@@ -30,7 +30,9 @@ public static class TestApp
     public static AppBuilder BuildAvaloniaApp()
     {
         PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new TestFonts();
-        Environment.SetEnvironmentVariable("PDFTOOL_SETTINGS", Path.Combine(Folder, "settings.json"));
+        // The settings file is named without a folder, as a user may name it: it goes in the working folder.
+        Environment.CurrentDirectory = Folder;
+        Environment.SetEnvironmentVariable("PDFTOOL_SETTINGS", "settings.json");
         // The stand-ins for the host programs (open, xdg-open) come first on PATH, as in the README's start.
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;

@@ -89,8 +89,15 @@ public class WindowTests
         // The PDF comes back at its own zoom and place.
         Assert.Equal(zoom, window.Find<TextBlock>("ZoomText").Text);
         Assert.Equal("2", window.Find<TextBox>("PageBox").Text);
+        // A fitted tab is fitted when shown: one opened while another was opening has had no fit
+        // yet, and this one fits a window that shrank while it was away.
+        window.Height = 600;
+        await Make.Settle();
         await Keys(window, PhysicalKey.Tab, RawInputModifiers.Control | RawInputModifiers.Shift);
         Assert.Equal("/ 1", PageCount(window));
+        var fitted = window.Find<TextBlock>("ZoomText").Text;
+        window.Find<Button>("FitPageButton").RaiseEvent(Click);
+        Assert.Equal(fitted, window.Find<TextBlock>("ZoomText").Text);
 
         // A clean tab closes without asking; the neighbour takes over, and the last leaves the empty state.
         Tab(window, 0).GetLogicalDescendants().OfType<Button>().Single().RaiseEvent(Click);

@@ -187,6 +187,16 @@ internal static class Pdfium
     [DllImport(Lib)]
     public static extern int FPDFImageObj_SetBitmap(nint[] pages, int count, nint imageObject, nint bitmap);
 
+    /// <summary>
+    /// The picture drawn by its matrix, one pixel a unit, with its mask as the alpha. The caller
+    /// destroys the bitmap.
+    /// </summary>
+    [DllImport(Lib)]
+    public static extern nint FPDFImageObj_GetRenderedBitmap(nint document, nint page, nint imageObject);
+
+    [DllImport(Lib)]
+    public static extern int FPDFImageObj_GetImagePixelSize(nint imageObject, out uint width, out uint height);
+
     [DllImport(Lib)]
     public static extern int FPDFImageObj_SetMatrix(nint imageObject, double a, double b, double c, double d, double e, double f);
 
@@ -195,6 +205,37 @@ internal static class Pdfium
 
     [DllImport(Lib)]
     public static extern int FPDFPageObj_SetFillColor(nint obj, uint r, uint g, uint b, uint a);
+
+    [DllImport(Lib)]
+    public static extern int FPDFPageObj_GetFillColor(nint obj, out uint r, out uint g, out uint b, out uint a);
+
+    [DllImport(Lib)]
+    public static extern int FPDFPageObj_SetMatrix(nint pageObject, ref FS_MATRIX matrix);
+
+    /// <summary>
+    /// The font is the one the text object holds, not a copy: don't close it.
+    /// </summary>
+    [DllImport(Lib)]
+    public static extern nint FPDFTextObj_GetFont(nint text);
+
+    [DllImport(Lib)]
+    public static extern int FPDFTextObj_GetFontSize(nint text, out float size);
+
+    [DllImport(Lib)]
+    public static extern nint FPDFPageObj_CreateTextObj(nint document, nint font, float fontSize);
+
+    /// <summary>
+    /// The characters are found by the font's map back from Unicode. The text ends at its first
+    /// zero.
+    /// </summary>
+    [DllImport(Lib)]
+    public static extern int FPDFText_SetText(nint textObject, [MarshalAs(UnmanagedType.LPWStr)] string text);
+
+    [DllImport(Lib)]
+    public static extern int FPDFTextObj_GetTextRenderMode(nint text);
+
+    [DllImport(Lib)]
+    public static extern int FPDFTextObj_SetTextRenderMode(nint text, int renderMode);
 
     [DllImport(Lib)]
     public static extern int FPDFPath_SetDrawMode(nint path, int fillMode, int stroke);
@@ -296,6 +337,12 @@ internal static class Pdfium
 
     [DllImport(Lib)]
     public static extern int FPDFText_IsGenerated(nint textPage, int index);
+
+    /// <summary>
+    /// The origin is on the baseline, in page user space.
+    /// </summary>
+    [DllImport(Lib)]
+    public static extern int FPDFText_GetCharOrigin(nint textPage, int index, out double x, out double y);
 
     [DllImport(Lib)]
     public static extern nint FPDFText_GetTextObject(nint textPage, int index);

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;
+using System.Text;
 using Avalonia;
 
 namespace PdfTool.Pdf;
@@ -22,8 +23,8 @@ public static class Redactor
         return result;
     }
 
-    /// <summary>A copy with the text, pictures, drawings and comments under each redaction removed
-    /// and the area covered; the input itself when there is nothing to redact. The copy keeps the
+    /// <summary>A copy with the text, pictures and comments under each redaction removed and the
+    /// area covered; the input itself when there is nothing to redact. The copy keeps the
     /// file's encryption, so it opens with the same password.</summary>
     public static byte[] Apply(byte[] pdf, string? password, IReadOnlyDictionary<int, List<Redaction>> redactions)
     {
@@ -72,7 +73,7 @@ public static class Redactor
         foreach (var redaction in redactions)
         {
             var area = redaction.Area.TransformToAABB(toUser);
-            Remove(page, area);
+            Remove(document, page, area);
             // Removing shifts the later annotations down, so the comments are walked backwards.
             for (var i = Pdfium.FPDFPage_GetAnnotCount(page) - 1; i >= 0; i--)
             {
@@ -99,15 +100,19 @@ public static class Redactor
         return cover;
     }
 
-    /// <summary>Removes the text, pictures and drawings that touch the area from the page.</summary>
-    static void Remove(nint page, Rect area)
+    /// <summary>Removes the text and pictures under the area from the page: those wholly under it
+    /// go, and of those partly under it the characters or pixels under it.</summary>
+    static void Remove(nint document, nint page, Rect area)
     {
+        // Read before anything is taken out; the objects of an unpacked form keep their characters.
+        var text = Pdfium.FPDFText_LoadPage(page);
         // Backwards, since removing shifts the later objects down.
         for (var i = Pdfium.FPDFPage_CountObjects(page) - 1; i >= 0; i--)
         {
             var obj = Pdfium.FPDFPage_GetObject(page, i);
-            if (Pdfium.FPDFPageObj_GetBounds(obj, out var left, out var bottom, out var right, out var top) == 0
-                || !new Rect(left, bottom, right - left, top - bottom).Intersects(area)) continue;
+            if (Pdfium.FPDFPageObj_GetBounds(obj, out var left, out var bottom, out var right, out var top) == 0) continue;
+            var bounds = new Rect(left, bottom, right - left, top - bottom);
+            if (!bounds.Intersects(area)) continue;
             var type = Pdfium.FPDFPageObj_GetType(obj);
             if (type == Pdfium.FPDF_PAGEOBJ_FORM && Pdfium.FPDFPageObj_GetMatrix(obj, out var m) != 0)
             {
@@ -127,10 +132,74 @@ public static class Redactor
                 Pdfium.FPDFPageObj_Destroy(obj);
                 i += count;
             }
-            else if (type is Pdfium.FPDF_PAGEOBJ_TEXT or Pdfium.FPDF_PAGEOBJ_IMAGE or Pdfium.FPDF_PAGEOBJ_PATH
-                     && Pdfium.FPDFPage_RemoveObject(page, obj) != 0)
-                Pdfium.FPDFPageObj_Destroy(obj);
+            // Drawings stay: the frames, rules and backgrounds an area crosses are not what it hides.
+            else if (type is Pdfium.FPDF_PAGEOBJ_TEXT or Pdfium.FPDF_PAGEOBJ_IMAGE)
+            {
+                var stays = !area.Contains(bounds)
+                            && (type == Pdfium.FPDF_PAGEOBJ_TEXT ? Cut(document, page, text, obj, area, i) : Paint(document, page, obj, area));
+                if (!stays && Pdfium.FPDFPage_RemoveObject(page, obj) != 0) Pdfium.FPDFPageObj_Destroy(obj);
+            }
         }
+        Pdfium.FPDFText_ClosePage(text);
+    }
+
+    /// <summary>Whether the text object stays, cut down to its characters outside the area. Each
+    /// run of them is set from its first one's origin, so it keeps its place; the first run is the
+    /// object itself, the others copies in its font, size, colour and render mode put after it.</summary>
+    static bool Cut(nint document, nint page, nint text, nint obj, Rect area, int index)
+    {
+        var chars = Enumerable.Range(0, Pdfium.FPDFText_CountChars(text))
+            .Where(c => Pdfium.FPDFText_GetTextObject(text, c) == obj && Pdfium.FPDFText_IsGenerated(text, c) != 1).ToList();
+        var kept = chars.Where(c => Pdfium.FPDFText_GetCharBox(text, c, out var l, out var r, out var b, out var t) != 0
+                                    && !new Rect(l, b, r - l, t - b).Intersects(area)).ToList();
+        // One with none of its characters under the area stays as it is, one with none known goes whole.
+        if (chars.Count > 0 && kept.Count == chars.Count) return true;
+        Pdfium.FPDFPageObj_GetMatrix(obj, out var m);
+        Pdfium.FPDFTextObj_GetFontSize(obj, out var size);
+        Pdfium.FPDFPageObj_GetFillColor(obj, out var red, out var green, out var blue, out var alpha);
+        for (int start = 0, end; start < kept.Count; start = end)
+        {
+            // A run ends where a character under the area, or a gap PDFium filled, comes between.
+            for (end = start + 1; end < kept.Count && kept[end] == kept[end - 1] + 1; end++) { }
+            var run = start == 0 ? obj : Pdfium.FPDFPageObj_CreateTextObj(document, Pdfium.FPDFTextObj_GetFont(obj), size);
+            Pdfium.FPDFText_SetText(run, string.Concat(kept[start..end].Select(c =>
+                Rune.TryCreate(Pdfium.FPDFText_GetUnicode(text, c), out var u) ? u.ToString() : "\uFFFD")));
+            Pdfium.FPDFText_GetCharOrigin(text, kept[start], out var x, out var y);
+            var at = m with { E = (float)x, F = (float)y };
+            Pdfium.FPDFPageObj_SetMatrix(run, ref at);
+            if (run == obj) continue;
+            Pdfium.FPDFPageObj_SetFillColor(run, red, green, blue, alpha);
+            Pdfium.FPDFTextObj_SetTextRenderMode(run, Pdfium.FPDFTextObj_GetTextRenderMode(obj));
+            Pdfium.FPDFPage_InsertObjectAtIndex(page, run, (nuint)(++index));
+        }
+        return kept.Count > 0;
+    }
+
+    /// <summary>Whether the picture stays, its pixels under the area painted black in its own data;
+    /// not when they can't be read.</summary>
+    static bool Paint(nint document, nint page, nint image, Rect area)
+    {
+        if (Pdfium.FPDFImageObj_GetImagePixelSize(image, out var width, out var height) == 0) return false;
+        // Drawn upright at one pixel a unit, the picture comes with its mask as the alpha, which
+        // setting it back keeps.
+        Pdfium.FPDFPageObj_GetMatrix(image, out var m);
+        var upright = new Pdfium.FS_MATRIX { A = width, D = height };
+        Pdfium.FPDFPageObj_SetMatrix(image, ref upright);
+        var bitmap = Pdfium.FPDFImageObj_GetRenderedBitmap(document, page, image);
+        Pdfium.FPDFPageObj_SetMatrix(image, ref m);
+        if (bitmap == 0) return false;
+        try
+        {
+            // Pixels, the top row first, to the picture's unit square and by its matrix to user space.
+            if (!(new Matrix(1.0 / width, 0, 0, -1.0 / height, 0, 1) * new Matrix(m.A, m.B, m.C, m.D, m.E, m.F)).TryInvert(out var toPixels))
+                return false;
+            var r = area.TransformToAABB(toPixels);
+            int x = (int)Math.Floor(r.X), y = (int)Math.Floor(r.Y);
+            Pdfium.FPDFBitmap_FillRect(bitmap, x, y, (int)Math.Ceiling(r.Right) - x, (int)Math.Ceiling(r.Bottom) - y, 0xFF000000);
+            // Given the page, PDFium drops its cached copy of the old pixels.
+            return Pdfium.FPDFImageObj_SetBitmap([page], 1, image, bitmap) != 0;
+        }
+        finally { Pdfium.FPDFBitmap_Destroy(bitmap); }
     }
 
     /// <summary>The area as a picture of one pixel per block, the block sized as ImageExport's

@@ -78,12 +78,13 @@ public class CoreTests
     public async Task LockedFileNeedsItsPasswordAndRedactionKeepsIt()
     {
         // The first page is turned a three-quarter turn, so the view's areas must be mapped back to its own space.
-        var turned = PdfEditor.Build(Pdf("secret", "blurred", "kept"), null, [new(0, 0, 3), new(1, 1, 0), new(2, 2, 0)], NoMarkups, NoScales);
+        var turned = PdfEditor.Build(Pdf("secret", "blurred", "kept", "See sheet A-2 for details. Invoice total 1234."), null,
+            [new(0, 0, 3), new(1, 1, 0), new(2, 2, 0), new(3, 3, 0)], NoMarkups, NoScales);
         var locked = PdfLock.Apply(turned, null!, new LockOptions(false, false, "pw"));
         Assert.True(Assert.Throws<PdfOpenException>(() => new PdfSession(locked)).NeedsPassword);
         Assert.Same(locked, Redactor.Apply(locked, "pw", new Dictionary<int, List<Redaction>>()));
         using var session = new PdfSession(locked, "pw");
-        var texts = new[] { await session.TextAsync(0), await session.TextAsync(1) };
+        var texts = await Task.WhenAll(Enumerable.Range(0, 4).Select(session.TextAsync));
         Rect Around(int page, string word)
         {
             var (start, end) = texts[page].Find(word)[0];
@@ -92,8 +93,14 @@ public class CoreTests
         var redacted = Redactor.Apply(locked, "pw", new Dictionary<int, List<Redaction>>
         {
             [0] = [new(Around(0, "secret"), RedactStyle.Black)], [1] = [new(Around(1, "blurred"), RedactStyle.Blur)],
+            // Only what lies under the areas goes: the words before them stay, and so does the line one crosses.
+            [3] = [new(Around(3, "Invoice total 1234."), RedactStyle.Black), new(new Rect(300, 190, 20, 20), RedactStyle.White)],
         });
-        Assert.Equal(["", "", "kept"], await Texts(redacted, "pw"));
+        Assert.Equal(["", "", "kept", "See sheet A-2 for details."], await Texts(redacted, "pw"));
+        using var after = new PdfSession(redacted, "pw");
+        after.SnapIfReady(3);
+        await Make.Settle();
+        Assert.NotNull(after.SnapIfReady(3)?.Nearest(new(400, 200), 1));
     }
 
     [AvaloniaFact]

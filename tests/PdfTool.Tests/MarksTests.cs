@@ -10,6 +10,7 @@ using Avalonia.VisualTree;
 using PdfSharp.Drawing;
 using PdfTool.Controls;
 using PdfTool.Pdf;
+using SkiaSharp;
 using Xunit;
 
 namespace PdfTool.Tests;
@@ -189,7 +190,7 @@ public class MarksTests
     [AvaloniaFact]
     public async Task RedactsInBlackWhiteAndBlurAndTheTextIsGoneFromTheSavedPdf()
     {
-        var w = await Make.Window(Make.Picture(300, 200));
+        var w = await Make.Window(Make.Picture(800, 600));
         await Key(w, PhysicalKey.E, RawInputModifiers.Control);
         var tool = w.Find<Button>("RedactToolButton");
         var button = tool.TranslatePoint(new Point(10, 10), w)!.Value;
@@ -204,13 +205,27 @@ public class MarksTests
         Assert.Equal(["Black", "White", "Blur"], Marks(w, MarkupKind.Redact).Select(m => m.Text));
         Assert.Equal(Colors.Black, Pixel(w, new(50, 50)));
         Assert.Equal(Colors.White, Pixel(w, new(130, 50)));
+        // Saved as a PDF the picture stays, its pixels under the boxes painted out of its own data.
+        var saved = Make.NewPath(".pdf");
+        Picker.Queue(saved);
+        w.Find<Button>("SaveButton").Press();
+        await Make.Settle();
+        w.OwnedWindows.Last().GetVisualDescendants().OfType<RadioButton>().First(r => $"{r.Content}".StartsWith("PDF")).IsChecked = true;
+        await w.Answer("Save…");
+        for (var i = 0; i < 50 && !File.Exists(saved); i++) await Make.Settle(100);
+        System.Diagnostics.Process.Start("pdfimages", ["-png", saved, saved])!.WaitForExit();
+        using var picture = SKBitmap.Decode(saved + "-000.png");
+        Assert.Equal((800, 600), (picture.Width, picture.Height));
+        // At 96 dpi a point is 4/3 of a pixel.
+        Assert.Equal([SKColors.Black, SKColors.Black, SKColors.Black, new(127, 127, 128)],
+            new[] { (50, 50), (130, 50), (230, 50), (300, 225) }.Select(p => picture.GetPixel(p.Item1 * 4 / 3, p.Item2 * 4 / 3)));
 
-        // On a PDF: selected text on page 1 (still blurred), a black box on page 2.
-        var path = Pdf([("keep", 72, 100), ("secret", 72, 300)], [("keep", 72, 100), ("secret", 72, 300)]);
+        // On a PDF: selected text on page 1 (still blurred), its line's other word kept; a black box on page 2.
+        var path = Pdf([("keep", 72, 100), ("secret kept", 72, 300)], [("keep", 72, 100), ("secret", 72, 300)]);
         var pdf = await Make.Window(path);
         pdf.MouseMove(At(pdf, 75, 293, 0));   // the page's text is read when first pointed at
         await Make.Settle();
-        await Drag(pdf, At(pdf, 70, 293, 0), At(pdf, 140, 293, 0));
+        await Drag(pdf, At(pdf, 70, 293, 0), At(pdf, 125, 293, 0));
         await RightClick(pdf, At(pdf, 100, 293, 0), "Redact selected text");
         await Key(pdf, PhysicalKey.PageDown);
         tool = pdf.Find<Button>("RedactToolButton");
@@ -220,7 +235,7 @@ public class MarksTests
         Assert.Equal(["Blur", "Black"], Marks(pdf, MarkupKind.Redact).Select(m => m.Text));
         await Save(pdf);
         Assert.Contains("redactions applied", Toast(pdf));
-        Assert.Equal(["keep", "keep"], new[] { Words(path, 0), Words(path, 1) });
+        Assert.Equal(["keep kept", "keep"], new[] { Words(path, 0), Words(path, 1) });
         pdf.Close();
     }
 

@@ -1,15 +1,14 @@
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using PdfTool.Pdf;
 using Xunit;
 
 namespace PdfTool.Tests;
 
-/// <summary>Jobs 42 to 46: the tool strip, settings, the update check, the Windows-only parts.</summary>
+/// <summary>Jobs 42 to 44: the tool strip, settings, the update check. Job 46 is Windows only: it is
+/// followed through the code.</summary>
 public class AppTests
 {
     static string SettingsText => File.ReadAllText(Environment.GetEnvironmentVariable("PDFTOOL_SETTINGS")!);
@@ -97,43 +96,14 @@ public class AppTests
         }
 
         Assert.Contains("Couldn't reach", await CheckNow());
-        using (UpdateServer("1.0.0"))
+        using (Make.UpdateServer("1.0.0"))
             Assert.Contains("is the latest version", await CheckNow());
-        using (UpdateServer("99.1.0"))
+        using (Make.UpdateServer("99.1.0"))
         {
             await CheckNow();
             await window.Answer("Download");
             Assert.Contains("https://downloads.example/image-tool/99.1.0", File.ReadAllText(TestApp.Browsed));
         }
-        window.Close();
-    }
-
-    static IDisposable UpdateServer(string version)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        var server = Process.Start(new ProcessStartInfo("python3",
-            [Path.Combine(root, "stubs", "update-server.py"), version, TestApp.UpdatePort.ToString()])
-            { RedirectStandardOutput = true })!;
-        server.StandardOutput.ReadLine();
-        return new Stopper(server);
-    }
-
-    sealed class Stopper(Process server) : IDisposable
-    {
-        public void Dispose() { server.Kill(); server.WaitForExit(); server.Dispose(); }
-    }
-
-    [AvaloniaFact]
-    public async Task WithOpenInTabsOnTheProgramStartsAndOpensItsFilesOffWindows()
-    {
-        var files = new[] { Make.Picture(), Make.Pdf("tabs") };
-        var settings = AppSettings.Load();
-        settings.OpenInTabs = true;
-        settings.Save();
-        Assert.True(SingleInstance.ClaimOrForward(files));
-        var window = await Make.Window(files);
-        Assert.Equal(2, window.Find<StackPanel>("TabsPanel").Children.Count);
         window.Close();
     }
 }

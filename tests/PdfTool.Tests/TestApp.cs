@@ -151,6 +151,24 @@ public static class Make
         await Settle();
     }
 
+    /// <summary>The update check's stand-in, stubs/update-server.py, answering with the given version
+    /// on TestApp.UpdatePort until disposed.</summary>
+    public static IDisposable UpdateServer(string version)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+            [Path.Combine(root, "stubs", "update-server.py"), version, TestApp.UpdatePort.ToString()])
+            { RedirectStandardOutput = true })!;
+        server.StandardOutput.ReadLine();
+        return new Stopper(server);
+    }
+
+    sealed class Stopper(System.Diagnostics.Process server) : IDisposable
+    {
+        public void Dispose() { server.Kill(); server.WaitForExit(); server.Dispose(); }
+    }
+
     /// <summary>Opens a button's menu flyout and returns its items, built as the user would see them.</summary>
     public static async Task<List<MenuItem>> OpenMenu(this Button button)
     {

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -51,18 +52,37 @@ public class WindowTests
         await Make.Settle();
     }
 
+    /// <summary>Job 1, and job 44's check after start: the program starts as App.cs starts it, with
+    /// the files of its command line, one of them gone; the update check finds the stand-in's newer version.</summary>
     [AvaloniaFact]
-    public async Task OpensAPictureAndAPdf()
+    public async Task StartsWithTheFilesOfItsCommandLineAndChecksForUpdates()
     {
         var picture = Make.Picture();
         var pdf = Make.Pdf("one", "two");
-        var window = await Make.Window(picture, pdf);
+        var settings = AppSettings.Load();
+        settings.LastUpdateCheck = null;     // the check runs at most once a week
+        settings.Save();
+        using var server = Make.UpdateServer("99.1.0");
+        using var desktop = new ClassicDesktopStyleApplicationLifetime
+        {
+            Args = [picture, pdf, Make.NewPath(".pdf")], ShutdownMode = ShutdownMode.OnExplicitShutdown,
+        };
+        // A second App of the program's, in the test platform's: its start-up under that lifetime.
+        new App { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+        var window = (MainWindow)desktop.MainWindow!;
+        window.Show();
+        await Make.Settle(1000);
         Assert.Equal("/ 2", PageCount(window));
-        // One tab a file, the last opened active, and its pages drawn.
+        // One tab a file, the last opened active, and its pages drawn; the missing file is left out.
         Assert.Equal([Path.GetFileName(picture), Path.GetFileName(pdf)], TabNames(window));
         Assert.True(window.Find<Border>("TabStrip").IsVisible);
         Assert.Contains("active", Tab(window, 1).Classes);
         Assert.True(DrawnPixels(window) > 100);
+        Assert.DoesNotContain("Couldn't", window.Find<TextBlock>("ToastText").Text ?? "");
+
+        for (var i = 0; i < 60 && window.OwnedWindows.Count == 0; i++) await Make.Settle(200);
+        Assert.Equal("A newer version is out", Assert.Single(window.OwnedWindows).Title);
+        await Answer(window, "Later");
         window.Close();
     }
 

@@ -199,11 +199,12 @@ public class MarkupListTests
     {
         var w = await ThreeMarkups();
         w.Find<ComboBox>("MarkupFilter").SelectedIndex = 4;           // Lines and shapes
-        // The headless save picker gives no file, so the text it would write is read directly.
+        var path = Make.NewPath(".csv");
+        Picker.Queue(path);
         w.Find<Button>("MarkupExportButton").Press();
-        await Make.Settle(40);
-        var csv = (string)typeof(MainWindow).GetMethod("MarkupCsv", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, null)!;
-        var lines = csv.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        await Make.Settle();
+        Assert.Equal($"Exported 2 markups to {Path.GetFileName(path)}", w.Find<TextBlock>("ToastText").Text);
+        var lines = File.ReadAllLines(path);
         Assert.StartsWith("Page,Type,", lines[0]);
         Assert.Equal(["1,rectangle", "1,line"], lines.Skip(1).Select(l => string.Join(",", l.Split(',').Take(2))));
         w.Find<Button>("MarkupListCloseButton").Press();

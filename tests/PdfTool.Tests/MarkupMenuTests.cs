@@ -52,9 +52,13 @@ public class MarkupMenuTests
             .GetProperty("_markups", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!)
         .GetValueOrDefault(source, ImmutableList<Markup>.Empty);
 
-    /// <summary>The file picker doesn't run headless: a file goes in through what follows it.</summary>
-    static Task StampFrom(MainWindow w, string path, bool keep) =>
-        (Task)typeof(MainWindow).GetMethod("StampFromFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(w, [path, keep])!;
+    /// <summary>A stamp made from a file: the stamp menu's item, and the file picker answered.</summary>
+    static async Task StampFrom(MainWindow w, string path, bool keep)
+    {
+        Picker.Queue(path);
+        Pick(Flyout(w, "StampToolButton"), keep ? "Save a picture or PDF page as a stamp…" : "Use a picture or PDF page once…");
+        await Make.Settle(100);
+    }
 
     static Point Round(Point p) => new(Math.Round(p.X, 3), Math.Round(p.Y, 3));
 

@@ -96,13 +96,29 @@ public class TextTests
         w.Close();
     }
 
+    /// <summary>Right-clicks the first line of text and clicks the text menu's item that reads <paramref name="header"/>.</summary>
+    static async Task TextMenu(MainWindow w, string header)
+    {
+        var items = new List<MenuItem>();
+        using (Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m)))
+        {
+            w.MouseDown(At(w, 80, 93), MouseButton.Right);
+            w.MouseUp(At(w, 80, 93), MouseButton.Right);
+            await Make.Settle();
+        }
+        items.Last(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await Make.Settle();
+    }
+
     [AvaloniaFact]
     public async Task FindSearchesAsYouTypeStepsAndCloses()
     {
         var w = await Make.Window(Make.Pdf("quick brown fox", "brown again"));
-        w.Find<Button>("FindButton").Press();
+        w.MouseMove(At(w, 130, 93));   // the page's text is read when first pointed at
+        await Make.Settle();
+        await Drag(w, At(w, 126, 93), At(w, 178, 93));
+        await TextMenu(w, "Find “brown”");
         Assert.True(w.Find<Border>("FindBar").IsVisible);
-        w.KeyTextInput("brown");
         await Make.Settle(600);
         var count = w.Find<TextBlock>("FindCount");
         Assert.Equal("1 of 2", count.Text);
@@ -117,6 +133,9 @@ public class TextTests
         Assert.Equal("No matches", count.Text);
         w.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(w.Find<Border>("FindBar").IsVisible);
+        // Ctrl+G opens it again.
+        w.KeyPressQwerty(PhysicalKey.G, RawInputModifiers.Control);
+        Assert.True(w.Find<Border>("FindBar").IsVisible);
         w.Close();
     }
 
@@ -124,21 +143,11 @@ public class TextTests
     public async Task SelectedTextIsCopied()
     {
         var w = await Make.Window(Make.Pdf("quick brown fox"));
-        var items = new List<MenuItem>();
-        using var loaded = Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m));
         async Task<string?> Copied() => (await w.Clipboard!.TryGetTextAsync())?.Trim();
-        async Task Menu(string header)
-        {
-            w.MouseDown(At(w, 80, 93), MouseButton.Right);
-            w.MouseUp(At(w, 80, 93), MouseButton.Right);
-            await Make.Settle();
-            items.Last(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            await Make.Settle();
-        }
         w.MouseMove(At(w, 70, 93));   // the page's text is read when first pointed at
         await Make.Settle();
-        await Menu("Select all text on this page");
-        await Menu("Copy");
+        await TextMenu(w, "Select all text on this page");
+        await TextMenu(w, "Copy");
         Assert.Equal("quick brown fox", await Copied());
         await Drag(w, At(w, 70, 93), At(w, 128, 93));
         w.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);

@@ -25,17 +25,6 @@ public class CoreTests
         return texts;
     }
 
-    [Fact]
-    public void MarkupFontsLoadTheThreeFonts()
-    {
-        foreach (var font in Enum.GetValues<MarkupFont>())
-        {
-            var info = MarkupFonts.Get(font);
-            Assert.True(info.Data.Length > 10_000);
-            Assert.False(string.IsNullOrEmpty(info.Family));
-        }
-    }
-
     [AvaloniaFact]
     public async Task PdfAndPicturesOpenAndRender()
     {

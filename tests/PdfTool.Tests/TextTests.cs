@@ -75,6 +75,34 @@ public class TextTests
             Markups(w).Select(m => (m.Kind, m.Text)));
     }
 
+    /// <summary>Picks a font in the weight button's menu, as new text takes it.</summary>
+    static async Task Font(MainWindow w, string name) =>
+        (await w.Find<Button>("WeightButton").OpenMenu()).First(i => (i.Header as string)?.StartsWith("Font:") == true)
+            .Items.OfType<MenuItem>().First(i => (i.Header as TextBlock)?.Text == name).Press();
+
+    /// <summary>Job 27: a note in a font the PDF must carry is saved, and reopens as that note.</summary>
+    [AvaloniaFact]
+    public async Task TextNoteIsSavedInItsFontAndReopens()
+    {
+        var path = Make.Pdf("notes");
+        var w = await Make.Window(path);
+        await Font(w, "Handwriting");
+        w.Find<Button>("TextToolButton").Press();
+        await Press(w, At(w, 300, 300));
+        await Type(w, "Hello");
+        (await w.Find<Button>("SettingsButton").OpenMenu()).First(i => i.Header as string == "Compress on save")
+            .Items.OfType<MenuItem>().First(i => i.Header as string == "Never").Press();
+        w.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        await w.Answer("Save");
+        w.Close();
+
+        var again = await Make.Window(path);
+        var note = Assert.Single(again.GetVisualDescendants().OfType<PageView>().First().Markups);
+        Assert.Equal((MarkupKind.Text, "Hello", MarkupFont.Handwriting), (note.Kind, note.Text, note.Font));
+        await Font(again, "Standard");               // the settings are shared with the other tests
+        again.Close();
+    }
+
     [AvaloniaFact]
     public async Task EmptyOrUnchangedTextAddsNothing()
     {

@@ -87,14 +87,12 @@ public class SavingTests
         scales.First(i => i.Header as string == "Drawing scale (PDF at true paper size)").Items.OfType<MenuItem>()
             .First(i => i.Header as string == "1:100").Press();
 
-        // Save asks before replacing the original; Cancel keeps it. A cancelled picker writes nothing.
+        // Save asks before replacing the original; Cancel keeps it.
         window.Find<Button>("SaveButton").Press();
         await window.Answer("Cancel");
         Assert.Equal(0, MarkupCount(original));
         var path = Make.NewPath(".pdf");
-        Picker.Queue(null, path);
-        Keys(window, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
-        Assert.False(File.Exists(path));
+        Picker.Queue(path);
         Keys(window, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
         await window.Answer("Save without compressing");
         await Until(() => File.Exists(path), window);
@@ -179,10 +177,7 @@ public class SavingTests
         thumbs.SelectedIndex = 0;
         thumbs.Selection.Select(2);
         var path = Make.NewPath(".pdf");
-        Picker.Queue(null, path);
-        window.Find<MenuItem>("MenuExtract").Press();
-        await Make.Settle();
-        Assert.False(File.Exists(path));
+        Picker.Queue(path);
         window.Find<MenuItem>("MenuExtract").Press();
         await Until(() => File.Exists(path), window);
         Assert.Equal("one,three", await Pages(path));

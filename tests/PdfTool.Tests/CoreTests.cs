@@ -1,15 +1,14 @@
 using System.Collections.Immutable;
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Headless.XUnit;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using PdfTool.Pdf;
 using SkiaSharp;
 using Xunit;
 
 namespace PdfTool.Tests;
 
+/// <summary>Branches no window test takes: a locked file whose turned page is redacted, the export of a
+/// crop on a turned picture.</summary>
 public class CoreTests
 {
     static readonly Scales NoScales = new(new Dictionary<int, double>(), new Dictionary<int, double?>(), DistanceUnit.Millimetres);
@@ -23,44 +22,6 @@ public class CoreTests
         var texts = new List<string>();
         for (var i = 0; i < session.PageCount; i++) texts.Add((await session.TextAsync(i)).Text.Trim());
         return texts;
-    }
-
-    [AvaloniaFact]
-    public async Task PdfAndPicturesOpenAndRender()
-    {
-        foreach (var path in new[] { Make.Pdf("a"), Make.Picture(60, 40), Make.Picture(60, 40, ".jpg"), Make.Tiff(1), Make.Heic() })
-        {
-            var bytes = File.ReadAllBytes(path);
-            using var session = new PdfSession(ImageImport.IsImage(path) ? ImageImport.ToPdf(bytes, path).Pdf : bytes);
-            Bitmap? rendered = null;
-            session.Enqueue(new RenderJob { PageIndex = 0, PageSize = new PixelSize(50, 30), IsWanted = () => true, Completed = b => rendered = b });
-            await Make.Settle();
-            Assert.Equal(new PixelSize(50, 30), rendered?.PixelSize);
-        }
-    }
-
-    [AvaloniaFact]
-    public void MarkupsAndScaleAreWrittenAndReadBack()
-    {
-        var box = new Markup(1, MarkupKind.Rectangle, new Point(50, 60), new Point(150, 120), Colors.Red, 2);
-        var scales = NoScales with { Changed = new Dictionary<int, double?> { [0] = 2.5 } };
-        var built = PdfEditor.Build(Pdf("a"), null, [new PageEntry(0, 0, 0)], new Dictionary<int, ImmutableList<Markup>> { [0] = [box] }, scales);
-        var read = Assert.Single(MarkupPdf.Strip(built, null).Markup[0]);
-        Assert.Equal((box.Kind, box.A, box.B), (read.Kind, read.A, read.B));
-        Assert.Equal(2.5, ScalePdf.Read(built, null)[0], 6);
-    }
-
-    [AvaloniaFact]
-    public async Task EditorGivesThePagesAsked()
-    {
-        var abc = Pdf("a", "b", "c");
-        Assert.Equal(["c", "a"], await Texts(PdfEditor.Extract(abc, null, [new(0, 2, 0), new(1, 0, 0)], NoMarkups, NoScales)));
-        Assert.Equal(["a", "b", "c", "d"], await Texts(PdfEditor.Combine([(abc, null, "abc.pdf"), (Pdf("d"), null, "d.pdf")])));
-        Assert.Equal(["d", "b"], await Texts(PdfEditor.Append(Pdf("d"), null, abc, null, [1])));
-        var picture = File.ReadAllBytes(Make.Picture(400, 300));
-        var mixed = PdfEditor.Combine([(abc, null, "abc.pdf"), (ImageImport.ToPdf(picture, "p.png").Pdf, null, "p.png")]);
-        var small = PdfEditor.Build(mixed, null, [.. Enumerable.Range(0, 4).Select(i => new PageEntry(i, i, 0))], NoMarkups, NoScales, CompressionLevel.Small);
-        Assert.Equal(["a", "b", "c", ""], await Texts(small));
     }
 
     [AvaloniaFact]

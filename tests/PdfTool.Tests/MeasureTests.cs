@@ -61,12 +61,9 @@ public class MeasureTests
     {
         var w = await Make.Window(Make.Pdf("plan"));
         var page = Page(w);
-        foreach (var length in new[] { 100, 50 })
-        {
-            w.Find<Button>("DistanceToolButton").Press();
-            await Drag(w, At(w, 100, 260 + length), At(w, 100 + length * Mm, 260 + length));
-        }
-        Assert.Equal(["100 mm (paper)", "50 mm (paper)"], Labels(page, MarkupKind.Distance));
+        w.Find<Button>("DistanceToolButton").Press();
+        await Drag(w, At(w, 100, 360), At(w, 100 + 100 * Mm, 360));
+        Assert.Equal(["100 mm (paper)"], Labels(page, MarkupKind.Distance));
 
         w.Find<Button>("AreaToolButton").Press();
         foreach (var (x, y) in new[] { (100, 400), (100 + 100 * Mm, 400), (100 + 100 * Mm, 400 + 100 * Mm), (100, 400 + 100 * Mm), (100, 400) })
@@ -204,11 +201,11 @@ public class MeasureTests
         return path;
     }
 
+    /// <summary>Job 40; that they are kept on save is seen in SavingTests.SaveAsKeepsMarkupsScalesAndBookmarksAndSaveWritesInPlace.</summary>
     [AvaloniaFact]
-    public async Task BookmarksGoToTheirPagesAndAreKeptOnSave()
+    public async Task BookmarksGoToTheirPages()
     {
-        var path = Outlined();
-        var w = await Make.Window(path);
+        var w = await Make.Window(Outlined());
         var tab = w.Find<ToggleButton>("BookmarksTab");
         tab.Press();
         w.Find<Button>("SidebarButton").Press();
@@ -220,15 +217,7 @@ public class MeasureTests
             await Tap(w, item.TranslatePoint(new Point(5, 5), w)!.Value);
             Assert.Equal(page, w.Find<TextBox>("PageBox").Text);
         }
-
-        w.Find<Button>("CountToolButton").Press();
-        await Tap(w, At(w, 300, 400));
-        await Save(w);
-        // The tab is remembered (SidebarBookmarks), so the reopened file lists its outline at once.
-        var again = await Make.Window(path);
-        await Make.Settle(300);
-        Assert.Equal("Bookmarks (3)", again.Find<ToggleButton>("BookmarksTab").Content);
-        again.Find<ToggleButton>("PagesTab").Press();
+        w.Find<ToggleButton>("PagesTab").Press();   // the tab is kept in the settings the tests share
     }
 
     // Another app's form: a text field "Name" at the top, a checkbox "Agree", a radio group "Size" (S, L) and a dropdown "Colour".

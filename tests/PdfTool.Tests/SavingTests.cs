@@ -67,6 +67,10 @@ public class SavingTests
     static async Task CompressOnSave(MainWindow window, string mode) => (await window.Find<Button>("SettingsButton").OpenMenu())
         .First(i => i.Header as string == "Compress on save").Items.OfType<MenuItem>().First(i => i.Header as string == mode).Press();
 
+    /// <summary>The markups on the first page shown: kind and corners.</summary>
+    static List<(MarkupKind, Point, Point)> Shapes(MainWindow window) =>
+        [.. window.GetVisualDescendants().OfType<PageView>().First().Markups.Select(m => (m.Kind, m.A, m.B))];
+
     static List<int> Layout(MainWindow window) => ((List<PageEntry>)typeof(MainWindow)
         .GetProperty("_layout", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!).Select(e => e.Source).ToList();
 
@@ -101,6 +105,7 @@ public class SavingTests
 
         // Ctrl+S then writes to the new name without asking to overwrite.
         await Drag(window, "LineToolButton", .2, .7, .6, .7);
+        var shapes = Shapes(window);
         Keys(window, Key.S, PhysicalKey.S);
         await window.Answer("Save without compressing");
         await Until(() => MarkupCount(path) == 3);
@@ -110,6 +115,7 @@ public class SavingTests
 
         var reopened = await Make.Window(path);
         Assert.Equal("1:100", reopened.Find<TextBlock>("ScaleText").Text);
+        Assert.Equal(shapes, Shapes(reopened));
         Assert.Equal("one,two", await Pages(path));
         reopened.Close();
     }
@@ -224,7 +230,14 @@ public class SavingTests
         await window.Answer("Open");
         Assert.Contains("didn't work", (await InDialog<TextBlock>(window)).Text);
         await window.Answer("Cancel");
-        Assert.Equal(6, Layout(window).Count);
+
+        // The pages asked for, in the file saved.
+        await CompressOnSave(window, "Never");
+        var saved = Make.NewPath(".pdf");
+        Picker.Queue(saved);
+        Keys(window, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await Until(() => File.Exists(saved), window);
+        Assert.Equal("a1,b1,b3,b2,b3,a2", await Pages(saved));
     }
 
     [AvaloniaFact]

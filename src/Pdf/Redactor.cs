@@ -23,8 +23,8 @@ public static class Redactor
         return result;
     }
 
-    /// <summary>A copy with the text, pictures and comments under each redaction removed and the
-    /// area covered; the input itself when there is nothing to redact. The copy keeps the
+    /// <summary>A copy with the text, pictures, drawings and comments under each redaction removed
+    /// and the area covered; the input itself when there is nothing to redact. The copy keeps the
     /// file's encryption, so it opens with the same password.</summary>
     public static byte[] Apply(byte[] pdf, string? password, IReadOnlyDictionary<int, List<Redaction>> redactions)
     {
@@ -100,8 +100,8 @@ public static class Redactor
         return cover;
     }
 
-    /// <summary>Removes the text and pictures under the area from the page: those wholly under it
-    /// go, and of those partly under it the characters or pixels under it.</summary>
+    /// <summary>Removes what lies under the area from the page: the drawings it touches, the text
+    /// and pictures wholly under it, and of those partly under it the characters or pixels under it.</summary>
     static void Remove(nint document, nint page, Rect area)
     {
         // Read before anything is taken out; the objects of an unpacked form keep their characters.
@@ -132,10 +132,10 @@ public static class Redactor
                 Pdfium.FPDFPageObj_Destroy(obj);
                 i += count;
             }
-            // Drawings stay: the frames, rules and backgrounds an area crosses are not what it hides.
-            else if (type is Pdfium.FPDF_PAGEOBJ_TEXT or Pdfium.FPDF_PAGEOBJ_IMAGE)
+            // A drawing the area touches goes whole; text and pictures lose only what lies under it.
+            else if (type is Pdfium.FPDF_PAGEOBJ_TEXT or Pdfium.FPDF_PAGEOBJ_IMAGE or Pdfium.FPDF_PAGEOBJ_PATH)
             {
-                var stays = !area.Contains(bounds)
+                var stays = type != Pdfium.FPDF_PAGEOBJ_PATH && !area.Contains(bounds)
                             && (type == Pdfium.FPDF_PAGEOBJ_TEXT ? Cut(document, page, text, obj, area, i) : Paint(document, page, obj, area));
                 if (!stays && Pdfium.FPDFPage_RemoveObject(page, obj) != 0) Pdfium.FPDFPageObj_Destroy(obj);
             }

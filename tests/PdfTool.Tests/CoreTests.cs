@@ -43,14 +43,10 @@ public class CoreTests
         var redacted = Redactor.Apply(locked, "pw", new Dictionary<int, List<Redaction>>
         {
             [0] = [new(Around(0, "secret"), RedactStyle.Black)], [1] = [new(Around(1, "blurred"), RedactStyle.Blur)],
-            // Only what lies under the areas goes: the words before them stay, and so does the line one crosses.
-            [3] = [new(Around(3, "Invoice total 1234."), RedactStyle.Black), new(new Rect(300, 190, 20, 20), RedactStyle.White)],
+            // Only what lies under the area goes: the words before it stay.
+            [3] = [new(Around(3, "Invoice total 1234."), RedactStyle.Black)],
         });
         Assert.Equal(["", "", "kept", "See sheet A-2 for details."], await Texts(redacted, "pw"));
-        using var after = new PdfSession(redacted, "pw");
-        after.SnapIfReady(3);
-        await Make.Settle();
-        Assert.NotNull(after.SnapIfReady(3)?.Nearest(new(400, 200), 1));
     }
 
     [AvaloniaFact]

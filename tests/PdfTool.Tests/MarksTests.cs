@@ -53,22 +53,6 @@ public class MarksTests
         await Make.Settle();
     }
 
-    /// <summary>Right-clicks at <paramref name="p"/> and presses the menu item that opens.</summary>
-    static async Task RightClick(MainWindow w, Point p, string header)
-    {
-        var items = new List<MenuItem>();
-        using (Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m)))
-        {
-            w.MouseDown(p, MouseButton.Right);
-            w.MouseUp(p, MouseButton.Right);
-            await Make.Settle();
-        }
-        var item = items.Last(i => i.Header as string == header);
-        item.Press();
-        (item.Parent as ContextMenu)?.Close();
-        await Make.Settle();
-    }
-
     /// <summary>Ctrl+S, answering the overwrite, compression and redaction questions.</summary>
     static async Task Save(MainWindow w)
     {
@@ -196,7 +180,7 @@ public class MarksTests
         var button = tool.TranslatePoint(new Point(10, 10), w)!.Value;
         foreach (var (style, x) in new[] { ("Black box", 20), ("White box", 100), ("Blurred (pixelated)", 200) })
         {
-            await RightClick(w, button, style);
+            await w.RightClick(button, style);
             tool.Press();
             await Drag(w, At(w, x, 20), At(w, x + 60, 80));
         }
@@ -226,10 +210,10 @@ public class MarksTests
         pdf.MouseMove(At(pdf, 75, 293, 0));   // the page's text is read when first pointed at
         await Make.Settle();
         await Drag(pdf, At(pdf, 70, 293, 0), At(pdf, 125, 293, 0));
-        await RightClick(pdf, At(pdf, 100, 293, 0), "Redact selected text");
+        await pdf.RightClick(At(pdf, 100, 293, 0), "Redact selected text");
         await Key(pdf, PhysicalKey.PageDown);
         tool = pdf.Find<Button>("RedactToolButton");
-        await RightClick(pdf, tool.TranslatePoint(new Point(10, 10), pdf)!.Value, "Black box");
+        await pdf.RightClick(tool.TranslatePoint(new Point(10, 10), pdf)!.Value, "Black box");
         await Key(pdf, PhysicalKey.X);
         await Drag(pdf, At(pdf, 65, 275, 1), At(pdf, 150, 310, 1));
         Assert.Equal(["Blur", "Black"], Marks(pdf, MarkupKind.Redact).Select(m => m.Text));
@@ -288,7 +272,7 @@ public class MarksTests
         w.MouseMove(At(w, 75, 93));   // the page's text is read when first pointed at
         await Make.Settle();
         await Drag(w, At(w, 128, 93), At(w, 182, 93));
-        await RightClick(w, At(w, 150, 93), "Highlight selected text");
+        await w.RightClick(At(w, 150, 93), "Highlight selected text");
         tool.Press();
         await Drag(w, At(w, 74, 88), At(w, 120, 96));
         await Click(w, At(w, 200, 93));

@@ -63,10 +63,6 @@ public class SavingTests
     static Task<RadioButton> Radio(MainWindow window, string starts) =>
         InDialog<RadioButton>(window, r => (r.Content as string ?? "").StartsWith(starts));
 
-    /// <summary>Picks a mode in the ⋯ menu's "Compress on save" (the tests share one settings file).</summary>
-    static async Task CompressOnSave(MainWindow window, string mode) => (await window.Find<Button>("SettingsButton").OpenMenu())
-        .First(i => i.Header as string == "Compress on save").Items.OfType<MenuItem>().First(i => i.Header as string == mode).Press();
-
     /// <summary>The markups on the first page shown: kind and corners.</summary>
     static List<(MarkupKind, Point, Point)> Shapes(MainWindow window) =>
         [.. window.GetVisualDescendants().OfType<PageView>().First().Markups.Select(m => (m.Kind, m.A, m.B))];
@@ -85,7 +81,7 @@ public class SavingTests
             doc.Save(original);
         }
         var window = await Make.Window(original);
-        await CompressOnSave(window, "Ask each time");
+        await window.CompressOnSave("Ask each time");
         await Drag(window, "RectToolButton", .2, .2, .4, .3);
         await Drag(window, "EllipseToolButton", .5, .5, .7, .6);
         var scales = await window.Find<Button>("ScaleButton").OpenMenu();
@@ -245,7 +241,7 @@ public class SavingTests
         await window.Answer("Cancel");
 
         // The pages asked for, in the file saved.
-        await CompressOnSave(window, "Never");
+        await window.CompressOnSave("Never");
         var saved = Make.NewPath(".pdf");
         Picker.Queue(saved);
         Keys(window, Key.S, PhysicalKey.S, RawInputModifiers.Control | RawInputModifiers.Shift);
@@ -306,18 +302,18 @@ public class SavingTests
         Assert.Equal("", Check(copy));
 
         // "Compress on save: Always" saves compressed without asking; Cancel in the dialog saves nothing.
-        await CompressOnSave(window, "Ask each time");
+        await window.CompressOnSave("Ask each time");
         await Drag(window, "RectToolButton", .2, .2, .4, .3);
         window.Find<Button>("SaveButton").Press();
         await window.Answer("Save");
         await window.Answer("Cancel");
         Assert.Equal(size, new FileInfo(original).Length);
-        await CompressOnSave(window, "Always");
+        await window.CompressOnSave("Always");
         Keys(window, Key.S, PhysicalKey.S);
         await Until(() => new FileInfo(original).Length < size / 2, window);
         Assert.Equal(1, MarkupCount(original));
         Assert.Equal("", Check(original));
-        await CompressOnSave(window, "Ask each time");
+        await window.CompressOnSave("Ask each time");
         window.Close();
     }
 

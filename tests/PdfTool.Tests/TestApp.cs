@@ -171,6 +171,26 @@ public static class Make
         public void Dispose() { server.Kill(); server.WaitForExit(); server.Dispose(); }
     }
 
+    /// <summary>Right-clicks at <paramref name="p"/> and presses the menu item that opens.</summary>
+    public static async Task RightClick(this Window w, Point p, string header)
+    {
+        var items = new List<MenuItem>();
+        using (Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m)))
+        {
+            w.MouseDown(p, Avalonia.Input.MouseButton.Right);
+            w.MouseUp(p, Avalonia.Input.MouseButton.Right);
+            await Settle();
+        }
+        var item = items.Last(i => i.Header as string == header);
+        item.Press();
+        (item.Parent as ContextMenu)?.Close();
+        await Settle();
+    }
+
+    /// <summary>Picks a mode in the ⋯ menu's "Compress on save" (the tests share one settings file).</summary>
+    public static async Task CompressOnSave(this Window window, string mode) => (await window.Find<Button>("SettingsButton").OpenMenu())
+        .First(i => i.Header as string == "Compress on save").Items.OfType<MenuItem>().First(i => i.Header as string == mode).Press();
+
     /// <summary>Opens a button's menu flyout and returns its items, built as the user would see them.</summary>
     public static async Task<List<MenuItem>> OpenMenu(this Button button)
     {

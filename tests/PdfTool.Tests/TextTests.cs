@@ -90,8 +90,7 @@ public class TextTests
         w.Find<Button>("TextToolButton").Press();
         await Press(w, At(w, 300, 300));
         await Type(w, "Hello");
-        (await w.Find<Button>("SettingsButton").OpenMenu()).First(i => i.Header as string == "Compress on save")
-            .Items.OfType<MenuItem>().First(i => i.Header as string == "Never").Press();
+        await w.CompressOnSave("Never");
         w.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
         await w.Answer("Save");
         w.Close();
@@ -124,20 +123,6 @@ public class TextTests
         w.Close();
     }
 
-    /// <summary>Right-clicks the first line of text and clicks the text menu's item that reads <paramref name="header"/>.</summary>
-    static async Task TextMenu(MainWindow w, string header)
-    {
-        var items = new List<MenuItem>();
-        using (Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => items.Add(m)))
-        {
-            w.MouseDown(At(w, 80, 93), MouseButton.Right);
-            w.MouseUp(At(w, 80, 93), MouseButton.Right);
-            await Make.Settle();
-        }
-        items.Last(i => i.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        await Make.Settle();
-    }
-
     [AvaloniaFact]
     public async Task FindSearchesAsYouTypeStepsAndCloses()
     {
@@ -145,7 +130,7 @@ public class TextTests
         w.MouseMove(At(w, 130, 93));   // the page's text is read when first pointed at
         await Make.Settle();
         await Drag(w, At(w, 126, 93), At(w, 178, 93));
-        await TextMenu(w, "Find “brown”");
+        await w.RightClick(At(w, 80, 93), "Find “brown”");
         Assert.True(w.Find<Border>("FindBar").IsVisible);
         await Make.Settle(600);
         var count = w.Find<TextBlock>("FindCount");
@@ -174,8 +159,8 @@ public class TextTests
         async Task<string?> Copied() => (await w.Clipboard!.TryGetTextAsync())?.Trim();
         w.MouseMove(At(w, 70, 93));   // the page's text is read when first pointed at
         await Make.Settle();
-        await TextMenu(w, "Select all text on this page");
-        await TextMenu(w, "Copy");
+        await w.RightClick(At(w, 80, 93), "Select all text on this page");
+        await w.RightClick(At(w, 80, 93), "Copy");
         Assert.Equal("quick brown fox", await Copied());
         await Drag(w, At(w, 70, 93), At(w, 128, 93));
         w.KeyPressQwerty(PhysicalKey.C, RawInputModifiers.Control);

@@ -600,11 +600,13 @@ internal static class Dialogs
                 swatch.BorderBrush = (string?)swatch.Tag == chosen
                     ? (IBrush)Avalonia.Media.Brushes.DodgerBlue
                     : Avalonia.Media.Brushes.Transparent;
-            // The preview is rendered again on every keystroke and swatch click. It uses the same
-            // date string that the checkbox label shows.
+            // The preview is rendered again on every keystroke and swatch click, and the one it
+            // replaces is disposed. It uses the same date string that the checkbox label shows.
+            var replaced = preview.Source as Bitmap;
             preview.Source = value.Length == 0 ? null
                 : new Bitmap(new MemoryStream(StampLibrary.RenderText(
                     value, chosen, withDate.IsChecked == true ? StampLibrary.Today : null)));
+            replaced?.Dispose();
         }
         foreach (string hex in palette)
         {

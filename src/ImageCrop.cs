@@ -36,6 +36,8 @@ internal static class ImageCrop
         var oldContents = page.Elements["/Contents"];
         switch (oldContents)
         {
+            // A content list stored as an object of its own is read through its reference.
+            case PdfReference { Value: PdfArray listed }: foreach (var item in listed.Elements) contents.Elements.Add(item); break;
             case PdfReference reference: contents.Elements.Add(reference); break;
             case PdfArray arrayContents: foreach (var item in arrayContents.Elements) contents.Elements.Add(item); break;
             // A direct stream dictionary can't be shared by two pages, so it is made an indirect

@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         var text = TourMarkup(MarkupKind.Text, At(0.25, 0.125), At(0.25, 0.125), "#E53935",
             width: 0, text: "The file's tab", fontSize: 18);
         var callout = TourMarkup(MarkupKind.Callout, At(0.66, 0.27), At(0.76, 0.12), "#E53935", 2,
-            "Bench to be\n900 mm high", fontSize: MaxZoom) with { Landing = 30 };
+            "Bench to be\n900 mm high", fontSize: 16) with { Landing = 30 };
         var box = TourMarkup(MarkupKind.Rectangle, At(0.30, 0.25), At(0.555, 0.53), "#1E63D6", 3)
             with { LineType = LineType.Dashed };
 

@@ -104,8 +104,7 @@ public partial class MainWindow : Window
         // layout and underestimated the page width with the sidebar own. Only
         // when the user had a fit active: if they had dragged to a manual zoom
         // before the PDF finished rendering, resizing must not yank it back.
-        if (_fit == FitMode.None) SetZoom(_zoomBeforeReader);
-        else ApplyFit();
+        if (_fit != FitMode.None) ApplyFit();
         // Show the pinned page if there is one, otherwise the current page.
         GoToPage(_pinnedPage ?? _currentPage);
         // The mouse wheel needs keyboard focus to scroll with no button held.

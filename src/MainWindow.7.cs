@@ -90,6 +90,13 @@ public partial class MainWindow : Window
             : stem + " - pages " + Ranges(indices) + ".pdf";
         var destination = await PickSavePathAsync("Extract pages to", suggested);
         if (destination == null) return;
+        // As for the locked copy: a file open in a tab is not overwritten.
+        if (FindTab(destination) != null)
+        {
+            ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
+                      "Close it first, or choose another name.", error: true);
+            return;
+        }
         var bytes = _bytes;
         var password = _password;
         try

@@ -229,7 +229,8 @@ public partial class MainWindow
         var size = new SKImageInfo(Math.Max(1, (int)(source.Width * ratio)), Math.Max(1, (int)(source.Height * ratio)),
             SKColorType.Rgba8888, SKAlphaType.Unpremul);
         using var small = source.Resize(size, new SKSamplingOptions(SKCubicResampler.Mitchell));
-        using var png = SKImage.FromBitmap(small).Encode(SKEncodedImageFormat.Png, 100);
+        using var image = SKImage.FromBitmap(small);
+        using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         return (png.ToArray(), new PixelSize(small.Width, small.Height));
     }
 

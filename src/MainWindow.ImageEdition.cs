@@ -516,7 +516,7 @@ public partial class MainWindow : Window
     {
         IClipboard? clip = Clipboard;
         if (clip == null) return;
-        Bitmap? bmp = await clip.TryGetBitmapAsync();
+        using Bitmap? bmp = await clip.TryGetBitmapAsync();
         if (bmp == null)
         {
             ShowToast("There's no picture on the clipboard to paste. Take a screenshot (Win+Shift+S) or copy an image first.");

@@ -325,9 +325,8 @@ public partial class MainWindow
         _settings.Save();
         if (SelectedMarkup is { Kind: MarkupKind.Arrow or MarkupKind.Callout or MarkupKind.Cloud } m && _selected is (var p, var i))
             ReplaceMarkup(p, m with { End = end }, "change arrow end");
-        // The toast looks only at whether anything is selected, not at its kind. A selected markup
-        // that takes no end still gets the "changed" wording.
-        ShowToast(SelectedMarkup is not null ? $"Arrow end changed to {DescribeEnd(end).ToLowerInvariant()}" : $"New arrows and callouts will end with: {DescribeEnd(end).ToLowerInvariant()}");
+        // The "changed" wording is only for a selected markup that takes an end.
+        ShowToast(SelectedMarkup is { Kind: MarkupKind.Arrow or MarkupKind.Callout or MarkupKind.Cloud } ? $"Arrow end changed to {DescribeEnd(end).ToLowerInvariant()}" : $"New arrows and callouts will end with: {DescribeEnd(end).ToLowerInvariant()}");
         UpdateToolUi();
     }
 

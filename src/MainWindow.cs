@@ -466,10 +466,11 @@ public partial class MainWindow : Window
                 return (session, bytes, ImmutableDictionary<int, ImmutableList<Markup>>.Empty);
             }
             // The first session was opened on the unstripped bytes; it is replaced by one on the
-            // cleaned bytes.
-            session.Dispose();
+            // cleaned bytes, and disposed only once that one has opened.
             var markups = read.ToImmutableDictionary(p => p.Key, p => p.Value.ToImmutableList());
-            return (new PdfSession(clean, password), clean, markups);
+            var cleaned = new PdfSession(clean, password);
+            session.Dispose();
+            return (cleaned, clean, markups);
         }
         catch
         {

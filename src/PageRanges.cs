@@ -16,6 +16,8 @@ public static class PageRanges
         foreach (var part in (text ?? "").Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries))
         {
             string p = part.Replace('–', '-').Replace('—', '-');
+            // A dash on its own, as in "1 - 3", is no range.
+            if (p == "-") return null;
             int dash = p.IndexOf('-');
             int from, to;
             if (dash < 0)

@@ -313,10 +313,11 @@ internal sealed class PrintWindow : Window
         if (paperChanged || _paper == null)
         {
             // Asking the driver for paper size can be slow, so it runs off the UI thread.
-            _paper = _printer.SelectedItem is string printer
+            var found = _printer.SelectedItem is string printer
                 ? await Task.Run(() => WindowsPrinter.PaperFor(printer, _settings))
                 : null;
             if (version != _refreshVersion) return;
+            _paper = found;
             _paperText.Text = _paper is { } p
                 ? $"{p.Describe()} ({p.WidthMm:0} × {p.HeightMm:0} mm) · {p.DpiX:0} dpi"
                 : _printer.ItemCount == 0 ? "No printers are set up on this computer." : "This printer isn't answering.";

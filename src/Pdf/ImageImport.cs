@@ -186,12 +186,16 @@ public static class ImageImport
         var rgb = new byte[width * height * 3];
         var alpha = new byte[width * height];
         var translucent = false;
-        var pixels = bitmap.GetPixelSpan(); // Rgba8888, premultiplied
+        var pixels = bitmap.GetPixelSpan(); // Rgba8888
+        // The /SMask applies alpha when the page is drawn, so premultiplied colour is divided by
+        // alpha first; a fully transparent pixel keeps its zeros.
+        var premultiplied = bitmap.AlphaType == SKAlphaType.Premul;
         for (int i = 0, p = 0; i < width * height; i++, p += 4)
         {
-            rgb[i * 3] = pixels[p];
-            rgb[i * 3 + 1] = pixels[p + 1];
-            rgb[i * 3 + 2] = pixels[p + 2];
+            int a = premultiplied && pixels[p + 3] > 0 ? pixels[p + 3] : 255;
+            rgb[i * 3] = (byte)((pixels[p] * 255 + a / 2) / a);
+            rgb[i * 3 + 1] = (byte)((pixels[p + 1] * 255 + a / 2) / a);
+            rgb[i * 3 + 2] = (byte)((pixels[p + 2] * 255 + a / 2) / a);
             alpha[i] = pixels[p + 3];
             translucent |= pixels[p + 3] < 255;
         }

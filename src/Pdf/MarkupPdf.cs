@@ -60,6 +60,9 @@ public static class MarkupPdf
 
     const string DefaultKey = "/PdfToolDV";
 
+    /// <summary>Where a field's value waits while it is loaded, for the field's other widgets.</summary>
+    const string ValueKey = "/PdfToolV";
+
     sealed record Stored(string Kind, double Ax, double Ay, double Bx, double By, string Color, double Width,
         string Text, double FontSize, double[]? Points = null, string? Fill = null, double HatchSpacing = 8,
         string? Font = null, int? LinkPage = null, string? Status = null, string? End = null,
@@ -1383,7 +1386,7 @@ public static class MarkupPdf
         // A field with no name at any level can't be matched when written back, so it is skipped.
         if (name.Length == 0) return null;
         string value;
-        var item = Inherited(widget, "/V");
+        var item = Inherited(widget, "/V") ?? Inherited(widget, ValueKey);
         if (item is PdfString s) value = s.Value;
         else if (item is PdfName vn) value = vn.Value.TrimStart('/');
         else if (item is PdfArray va && va.Elements.Count > 0 && Resolve(va.Elements[0]) is PdfString first) value = first.Value;
@@ -1397,7 +1400,9 @@ public static class MarkupPdf
                 var multiline = (flags & FlagMultiline) != 0;
                 ff = new FormField(multiline ? FieldType.MultilineText : FieldType.Text, name, [], false, "", "", true);
                 // Value and appearance are removed while the field is loaded, so the value isn't
-                // shown twice; FillForeignFields writes both back.
+                // shown twice; FillForeignFields writes both back. The value waits under the
+                // program's key for the field's other widgets.
+                if (target.Elements["/V"] is { } kept) target.Elements[ValueKey] = kept;
                 target.Elements.Remove("/V");
                 widget.Elements.Remove("/AP");
                 break;
@@ -1408,6 +1413,7 @@ public static class MarkupPdf
                         .Where(o => o.Length > 0).ToArray()
                     : [];
                 ff = new FormField(FieldType.Dropdown, name, options, false, "", "", true);
+                if (target.Elements["/V"] is { } chosen) target.Elements[ValueKey] = chosen;
                 target.Elements.Remove("/V");
                 target.Elements.Remove("/I");
                 // The default moves to the program's own key while loaded and is restored when the
@@ -1483,6 +1489,7 @@ public static class MarkupPdf
             {
                 // Unicode only when a char needs it; otherwise the shorter single-byte encoding.
                 target.Elements["/V"] = new PdfString(m.Text, m.Text.Any(c => c > 0xFF) ? PdfStringEncoding.Unicode : PdfStringEncoding.PDFDocEncoding);
+                target.Elements.Remove(ValueKey);
                 // The selected option's index is written only when the value is one of the
                 // options; a typed value clears /I.
                 var index = m.Field.Type == FieldType.Dropdown ? Array.IndexOf(m.Field.Options, m.Text) : -1;
@@ -1547,9 +1554,10 @@ public static class MarkupPdf
             foreach (var item in annots.Elements)
             {
                 if (Resolve(item) is not PdfDictionary widget || widget.Elements.GetName("/Subtype") != "/Widget") continue;
-                // With the key gone, a later Strip reads these as other apps' fields and leaves
-                // them in the file.
+                // With the key gone, from the widget and from a radio button's group field, a later
+                // Strip reads these as other apps' fields and leaves them in the file.
                 widget.Elements.Remove(Key);
+                widget.Elements.GetDictionary("/Parent")?.Elements.Remove(Key);
             }
         }
     }

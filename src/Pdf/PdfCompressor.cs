@@ -92,7 +92,8 @@ public static class PdfCompressor
                 bitmap.ColorType, bitmap.AlphaType), new SKSamplingOptions(SKCubicResampler.Mitchell))
             : null;
         var output = resized ?? bitmap;
-        using var encoded = SKImage.FromBitmap(output).Encode(SKEncodedImageFormat.Jpeg, quality);
+        using var picture = SKImage.FromBitmap(output);
+        using var encoded = picture.Encode(SKEncodedImageFormat.Jpeg, quality);
         if (encoded is null) return;
         var bytes = encoded.ToArray();
         // Quality 80 rarely beats the original by this margin on an already-compressed JPEG, so

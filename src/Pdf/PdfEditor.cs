@@ -34,11 +34,20 @@ public static class PdfEditor
 
         // Move Source to position Target, tracking the live page list as we go.
         var arranged = pages.Where((_, i) => keep.Contains(i)).ToList();
+        // Each page's own /Rotate before any turn is added: a copy starts from it.
+        var rotates = pages.Select(p => p.Rotate).ToList();
         for (int target = 0; target < layout.Count; target++)
         {
             var page = pages[layout[target].Source];
             int from = arranged.IndexOf(page);
-            if (from != target)
+            // A page already placed earlier in the layout is placed again as a copy of its own.
+            if (from < target)
+            {
+                page = doc.Pages.Insert(target, (PdfPage)page.Clone());
+                page.Rotate = rotates[layout[target].Source];
+                arranged.Insert(target, page);
+            }
+            else if (from != target)
             {
                 // After MovePage, the arranged list is updated to match so that IndexOf keeps
                 // reflecting the document's real order.

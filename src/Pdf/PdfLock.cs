@@ -144,9 +144,9 @@ states = new PdfDictionary(doc);
 res.Elements["/ExtGState"] = states;
 }
 }
-// Names are unique within this page only, so they cannot collide across pages with separate
-// resources.
-string name = "/FlatAnnot" + number++;
+// Pages may share one resources dictionary, so a name another page has taken is skipped.
+string name;
+do name = "/FlatAnnot" + number++; while (xobjects.Elements.ContainsKey(name));
 xobjects.Elements[name] = normal.Reference!;
 // /CA is missing on most annotations, so opacity defaults to fully opaque and no graphics state is
 // added.

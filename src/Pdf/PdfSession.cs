@@ -157,7 +157,8 @@ public sealed class PdfSession : IDisposable
             lock (Pdfium.Sync)
             {
                 var page = Pdfium.FPDF_LoadPage(_doc, job.PageIndex);
-                if (page == 0) { bitmap.Dispose(); return null; }
+                // The bitmap is disposed only once its framebuffer is unlocked, below.
+                if (page == 0) goto NoPage;
                 // 4 = BGRA, drawn straight into the locked framebuffer with its own stride
                 var native = Pdfium.FPDFBitmap_CreateEx(clip.Width, clip.Height, 4, fb.Address, fb.RowBytes);
                 // Filled opaque white first, so that transparent page areas don't show the
@@ -180,6 +181,9 @@ public sealed class PdfSession : IDisposable
             }
         }
         return bitmap;
+    NoPage:
+        bitmap.Dispose();
+        return null;
     }
 
     // --- page info (links, text layer) -------------------------------------------------
@@ -528,8 +532,10 @@ public sealed class PdfSession : IDisposable
 
                 for (int i = 0; i < n; i++)
                 {
-                    // A code point above 0xFFFF is truncated to its low 16 bits by this cast.
-                    var u = (char)Pdfium.FPDFText_GetUnicode(text, i); // BMP only; surrogate pairs aren't reassembled
+                    // A code point above 0xFFFF becomes U+FFFD, as in the text layer, so each char
+                    // keeps its one box.
+                    var code = Pdfium.FPDFText_GetUnicode(text, i);
+                    var u = code <= 0xFFFF ? (char)code : (char)0xFFFD;
                     if (char.IsWhiteSpace(u) || u < ' ' ||
                         Pdfium.FPDFText_GetCharBox(text, i, out var l, out var r, out var t, out var b) == 0)
                     {

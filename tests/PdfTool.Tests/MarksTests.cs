@@ -159,6 +159,18 @@ public class MarksTests
         await Drag(w, At(w, 0.5, 50), At(w, -50, 100));
         await Key(w, PhysicalKey.Enter);
         Assert.Contains("too small", Toast(w));
+
+        // A page whose content list is an array object of its own crops too.
+        var listed = Make.Pdf("listed");
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(listed, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+        {
+            var contents = new PdfSharp.Pdf.PdfArray(doc, doc.Pages[0].Elements["/Contents"]!);
+            doc.Internals.AddObject(contents);
+            doc.Pages[0].Elements["/Contents"] = contents.Reference!;
+            doc.Save(listed);
+        }
+        using var cropped = new PdfSession(ImageCrop.AppendCroppedPage(File.ReadAllBytes(listed), 0, new Rect(0, 0, 300, 300)));
+        Assert.Equal("listed", (await cropped.TextAsync(1)).Text.Trim());
     }
 
     /// <summary>The colour drawn at a point on the first page, in PDF points.</summary>

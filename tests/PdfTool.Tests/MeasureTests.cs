@@ -220,7 +220,8 @@ public class MeasureTests
         w.Find<ToggleButton>("PagesTab").Press();   // the tab is kept in the settings the tests share
     }
 
-    // Another app's form: a text field "Name" at the top, a checkbox "Agree", a radio group "Size" (S, L) and a dropdown "Colour".
+    // Another app's form: a text field "Name" at the top, a checkbox "Agree", a radio group "Size" (S, L), a dropdown "Colour",
+    // and a text field "Ref" shown in two places, its value kept on the field.
     static string Form()
     {
         var path = Make.Pdf("form");
@@ -245,11 +246,16 @@ public class MeasureTests
         doc.Internals.AddObject(size);
         size.Elements["/Kids"] = new PdfArray(doc, Widget(300, 72, ("/Parent", size.Reference!), ("/AP", States("/S"))).Reference!,
             Widget(300, 250, ("/Parent", size.Reference!), ("/AP", States("/L"))).Reference!);
+        var reference = new PdfDictionary(doc) { Elements = { ["/FT"] = new PdfName("/Tx"), ["/T"] = new PdfString("Ref"), ["/V"] = new PdfString("R-7") } };
+        doc.Internals.AddObject(reference);
+        reference.Elements["/Kids"] = new PdfArray(doc, Widget(700, 72, ("/Parent", reference.Reference!)).Reference!,
+            Widget(700, 250, ("/Parent", reference.Reference!)).Reference!);
         foreach (var field in new[]
         {
             Widget(150, 72, ("/FT", new PdfName("/Tx")), ("/T", new PdfString("Name"))),
             Widget(250, 72, ("/FT", new PdfName("/Btn")), ("/T", new PdfString("Agree")), ("/AP", States("/Yes"))),
             size,
+            reference,
             Widget(350, 72, ("/FT", new PdfName("/Ch")), ("/T", new PdfString("Colour")), ("/Ff", new PdfInteger(131072)),
                 ("/Opt", new PdfArray(doc, new PdfString("Red"), new PdfString("Blue")))),
         }) fields.Elements.Add(field.Reference!);
@@ -273,6 +279,7 @@ public class MeasureTests
         var w = await Make.Window(path);
         ContextMenu? opened = null;
         using var _ = Control.LoadedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu);
+        Assert.Equal(["R-7", "R-7"], Page(w).Markups.Where(m => m.Field?.Name == "Ref").Select(m => m.Text));
 
         await Tap(w, At(w, 80, 160));                // the text field, then a click away
         w.KeyTextInput("Ann");
@@ -301,6 +308,7 @@ public class MeasureTests
         Assert.Equal("", values["Signature 1"]);
         Assert.Equal("Ann", values["Name"]);
         Assert.Equal("01/02/2025", values["Date 1"]);
+        Assert.Equal("R-7", values["Ref"]);
     }
 
     [AvaloniaFact]

@@ -162,6 +162,22 @@ public class SavingTests
         await window.Answer("Save…");
         await Until(() => File.Exists(pdf));
         Assert.Equal(1, MarkupCount(pdf));
+
+        // Half-transparent red keeps its colour through the import and the save.
+        var faded = Make.NewPath(".png");
+        using (var red = new SKBitmap(new SKImageInfo(40, 40, SKColorType.Rgba8888, SKAlphaType.Unpremul)))
+        {
+            red.Erase(new SKColor(255, 0, 0, 128));
+            File.WriteAllBytes(faded, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        await window.OpenFileAsync(faded);
+        var saved = Make.NewPath(".png");
+        Picker.Queue(saved);
+        window.Find<Button>("SaveButton").Press();
+        (await Radio(window, "PNG")).IsChecked = true;
+        await window.Answer("Save…");
+        await Until(() => File.Exists(saved), window);
+        using (var again = SKBitmap.Decode(saved)) Assert.True(again.GetPixel(again.Width / 2, again.Height / 2).Red > 240);
         window.Close();
     }
 
@@ -355,6 +371,22 @@ public class SavingTests
         await opening;
         Assert.StartsWith(Path.GetFileName(path), window.Title);
         Assert.Equal("one,two", await Pages(path, "secret"));
+
+        // Pages that share one resources dictionary each keep their own markup when flattened.
+        var shared = Make.Pdf("one", "two");
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(shared, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+        {
+            var resources = doc.Pages[0].Resources;
+            if (resources.Reference == null) doc.Internals.AddObject(resources);
+            doc.Pages[0].Elements["/Resources"] = doc.Pages[1].Elements["/Resources"] = resources.Reference!;
+            doc.Save(shared);
+        }
+        Markup Box(Avalonia.Media.Color colour) => new(1, MarkupKind.Rectangle, new Point(100, 100), new Point(200, 200), colour, 2, Fill: FillStyle.Solid);
+        var flat = PdfLock.Apply(PdfEditor.Build(File.ReadAllBytes(shared), null, [new(0, 0, 0), new(1, 1, 0)],
+            new Dictionary<int, System.Collections.Immutable.ImmutableList<Markup>> { [0] = [Box(Avalonia.Media.Colors.Red)], [1] = [Box(Avalonia.Media.Colors.Blue)] },
+            new Scales(new Dictionary<int, double>(), new Dictionary<int, double?>(), DistanceUnit.Millimetres)), null!, new LockOptions(true, false, null));
+        using var first = SKBitmap.Decode(ImageExport.Render(flat, null, 0, new ImageInfo(595, 842, 72, "PDF"), null, [], 0, 1, ImageFormat.Png, 90));
+        Assert.True(first.GetPixel(150, 150).Red > first.GetPixel(150, 150).Blue);
     }
 
     [AvaloniaFact]
@@ -378,6 +410,17 @@ public class SavingTests
         await window.Answer("Open in Preview");
         await Until(() => File.Exists(printed), window);
         Assert.Equal("two", await Pages(printed));
+
+        // Spaces around a dash are no range; a page typed twice is printed twice.
+        File.Delete(printed);
+        window.Find<Button>("PrintButton").Press();
+        var range = await InDialog<TextBox>(window);
+        range.Text = "1 - 3";
+        Assert.False((await InDialog<Button>(window, b => b.Content as string == "Open in Preview")).IsEnabled);
+        range.Text = "3, 1-2, 1";
+        await window.Answer("Open in Preview");
+        await Until(() => File.Exists(printed), window);
+        Assert.Equal("three,one,two,one", await Pages(printed));
         window.Close();
     }
 }

@@ -30,14 +30,7 @@ public partial class MainWindow : Window
         var destination = await PickSavePathAsync(
             "Save locked copy", Path.GetFileNameWithoutExtension(_path) + " (locked).pdf");
         if (destination == null) return;
-        // A file that is open in a tab cannot be overwritten here. That tab would go on showing
-        // content that no longer matches the file on disk.
-        if (FindTab(destination) != null)
-        {
-            ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
-                      "Close it first, or choose another name.", error: true);
-            return;
-        }
+        if (IsOpenInTab(destination)) return;
         // These fields are copied into locals before Task.Run, so the background build works from
         // one snapshot even if the tab changes meanwhile.
         var layout = _layout;
@@ -90,13 +83,7 @@ public partial class MainWindow : Window
             : stem + " - pages " + Ranges(indices) + ".pdf";
         var destination = await PickSavePathAsync("Extract pages to", suggested);
         if (destination == null) return;
-        // As for the locked copy: a file open in a tab is not overwritten.
-        if (FindTab(destination) != null)
-        {
-            ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
-                      "Close it first, or choose another name.", error: true);
-            return;
-        }
+        if (IsOpenInTab(destination)) return;
         var bytes = _bytes;
         var password = _password;
         try
@@ -150,6 +137,18 @@ public partial class MainWindow : Window
         // A chosen location with no local path, such as one from a sandboxed provider, comes back
         // as null and is treated like a cancel.
         return result?.TryGetLocalPath();
+    }
+
+    /// <summary>
+    /// A file that is open in a tab cannot be overwritten by a copy: that tab would go on showing
+    /// content that no longer matches the file on disk. Says so, and returns true, for such a path.
+    /// </summary>
+    private bool IsOpenInTab(string destination)
+    {
+        if (FindTab(destination) == null) return false;
+        ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
+                  "Close it first, or choose another name.", error: true);
+        return true;
     }
 
     /// <summary>

@@ -30,12 +30,7 @@ public partial class MainWindow
         if (list is not { Count: > 0 }) return;
         var destination = await PickSavePathAsync("Save combined PDF", "Combined.pdf");
         if (destination == null) return;
-        if (FindTab(destination) != null)
-        {
-            ShowToast(Path.GetFileName(destination) + " is open in a tab. " +
-                      "Close it first, or choose another name.", error: true);
-            return;
-        }
+        if (IsOpenInTab(destination)) return;
         try
         {
             // The open tabs are built here, on the UI thread, as they are now.
